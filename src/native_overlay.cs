@@ -108,9 +108,9 @@ namespace SpareDesktopAgent
         }
     }
 
-    internal sealed class WorkspaceSignalMark : Control
+    internal sealed class SpareLogoMark : Control
     {
-        public WorkspaceSignalMark()
+        public SpareLogoMark()
         {
             DoubleBuffered = true;
         }

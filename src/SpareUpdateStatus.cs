@@ -1,0 +1,9 @@
+namespace SpareDesktopAgent
+{
+    internal enum SpareUpdateStatus
+    {
+        Current,
+        Required,
+        Unavailable
+    }
+}
