@@ -36,7 +36,6 @@ namespace SpareDesktopAgent
                 ActiveWindow = snapshot.WindowHandle;
                 ActiveProcess = snapshot.ProcessId;
                 ActivePlatform = snapshot.PlatformId;
-                StopReason = "";
                 startedAt = lastActivityAt = lastForegroundAt = now;
                 markerSeen = snapshot.GenerationMarker;
                 return GenerationTransition.Start;
