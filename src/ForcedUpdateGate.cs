@@ -12,7 +12,7 @@ namespace SpareDesktopAgent
 {
     internal static class ForcedUpdateGate
     {
-        private const string Endpoint = "https://agent-updates.example/v1/client/update";
+        private static readonly string Endpoint = Environment.GetEnvironmentVariable("SPARE_UPDATE_ENDPOINT") ?? "https://agent-updates.example/v1/client/update";
 
         internal static string LocalVersion
         {

@@ -19,7 +19,7 @@ namespace SpareDesktopAgent
     internal sealed class NativeAccountService : IDisposable
     {
         internal event EventHandler StateChanged;
-        private const string ApiBase = "https://api.agent-service.example";
+        private static readonly string ApiBase = Environment.GetEnvironmentVariable("SPARE_API_BASE") ?? "https://api.agent-service.example";
         private readonly object gate = new object();
         private NativeAccountState state = new NativeAccountState();
         private DeviceCredentials credentials;

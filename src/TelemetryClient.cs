@@ -29,8 +29,8 @@ namespace SpareDesktopAgent
         /// credential files unreadable, and LoadCredentials then reports no account.
         /// </summary>
         private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("cool.spare.windows.device.v1");
-        private const string ApiBase = "https://api.agent-service.example";
-        private const string WebBase = "https://agent-service.example";
+        private static readonly string ApiBase = Environment.GetEnvironmentVariable("SPARE_API_BASE") ?? "https://api.agent-service.example";
+        private static readonly string WebBase = Environment.GetEnvironmentVariable("SPARE_WEB_BASE") ?? "https://agent-service.example";
         private readonly string credentialPath;
         private readonly object gate = new object();
         private readonly JavaScriptSerializer serializer = new JavaScriptSerializer();
