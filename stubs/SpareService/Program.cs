@@ -13,7 +13,7 @@
 // Options (or environment): --port (SPARE_SERVICE_PORT, 18080); --version (SPARE_SERVICE_VERSION,
 // 0.7.0), the release the manifest offers; --package PATH (SPARE_SERVICE_PACKAGE), a release file
 // whose SHA-256 the manifest carries (without one the manifest has none and the client refuses to
-// install). Admin, so refused and re-authorized devices can be seen: GET /__admin/devices;
+// install). Admin, so refused and re-authorized devices can be seen: GET /__admin/devices, /__admin/links;
 // POST /__admin/revoke?device=ID (its tokens answer 401), /__admin/reauthorize?device=ID (409 until
 // a signed version upgrade), /__admin/release?version=X.
 using System.Globalization;
@@ -169,6 +169,12 @@ sealed class Service(Version release, string package)
                         id = d.Id, userId = d.UserId, email = users[d.UserId].Email, kind = d.Linked ? "linked" : "native",
                         clientVersion = d.ClientVersion, reauthorize = d.Reauthorize, tokens = tokens.Count(t => t.Value == d.Id),
                         consent = d.Consent, status = d.Status, attention = d.Attention.Keys,
+                    }).ToList();
+                case "GET /__admin/links":
+                    return links.Values.Select(l => new
+                    {
+                        linkId = l.Id, authorizationUrl = "/devices/link/" + l.Id, label = l.Label,
+                        status = l.Completed ? "completed" : l.DeviceId != null ? "approved" : DateTime.UtcNow >= l.Expires ? "expired" : "pending",
                     }).ToList();
                 case "POST /__admin/revoke":
                 {
