@@ -86,10 +86,11 @@ namespace SpareDesktopAgent.Tests
             request.Timeout = 5000;
             try
             {
-                if (body != null)
+                if (body != null || method != "GET")
                 {
-                    var data = Encoding.UTF8.GetBytes(body);
+                    var data = Encoding.UTF8.GetBytes(body ?? "");
                     request.ContentType = contentType;
+                    request.ContentLength = data.Length;
                     using (var output = request.GetRequestStream()) output.Write(data, 0, data.Length);
                 }
                 using (var response = (HttpWebResponse)request.GetResponse())

@@ -15,7 +15,8 @@
 // whose SHA-256 the manifest carries (without one the manifest has none and the client refuses to
 // install). Admin, so refused and re-authorized devices can be seen: GET /__admin/devices, /__admin/links;
 // POST /__admin/revoke?device=ID (its tokens answer 401), /__admin/reauthorize?device=ID (409 until
-// a signed version upgrade), /__admin/release?version=X.
+// a signed version upgrade), /__admin/release?version=X (no version: the manifest answers 503);
+// send admin POSTs with a body, even an empty one (curl -d ''): the listener refuses a POST with no length.
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
@@ -119,11 +120,17 @@ sealed class Service(Version release, string package)
         }
         Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} {status}");
         var bytes = Encoding.UTF8.GetBytes(text);
-        context.Response.StatusCode = status;
-        context.Response.ContentType = type;
-        context.Response.ContentLength64 = bytes.Length;
-        context.Response.OutputStream.Write(bytes);
-        context.Response.Close();
+        try
+        {
+            context.Response.StatusCode = status;
+            context.Response.ContentType = type;
+            context.Response.ContentLength64 = bytes.Length;
+            context.Response.OutputStream.Write(bytes);
+            context.Response.Close();
+        }
+        // A caller that hung up, or a request the listener already refused itself (a POST with
+        // no length gets its 411), must not end the service.
+        catch (Exception error) when (error is ObjectDisposedException or HttpListenerException or IOException) { }
     }
 
     object Route(HttpListenerRequest request)
@@ -190,8 +197,9 @@ sealed class Service(Version release, string package)
                     return new { device = device.Id, reauthorize = true };
                 }
                 case "POST /__admin/release":
-                    Release = Version.TryParse(query["version"], out var version) ? version : throw new ApiException(400, "版本号无效。");
-                    return new { release = Release.ToString() };
+                    // Without a version the release is withdrawn and the manifest answers 503.
+                    Release = query["version"] == null ? null : Version.TryParse(query["version"], out var version) ? version : throw new ApiException(400, "版本号无效。");
+                    return new { release = Release?.ToString() };
                 default: throw new ApiException(404, "没有这个接口。");
             }
     }
@@ -518,7 +526,7 @@ sealed class Service(Version release, string package)
     object Manifest(System.Collections.Specialized.NameValueCollection query)
     {
         if (!Version.TryParse(query["version"], out var client)) throw new ApiException(400, "版本号无效。");
-        var release = Release;
+        var release = Release ?? throw new ApiException(503, "暂无可发布的版本。");
         return new
         {
             currentVersion = release.ToString(),
