@@ -235,7 +235,7 @@ namespace SpareDesktopAgent
         {
             // Layout is designed at 96 DPI and scaled by the control's DPI; at 144 DPI, Dp(28)
             // becomes 42.
-            int Dp(int value) { return (int)Math.Round(value * DeviceDpi / 96.0); }
+            int Dp(int value) { return (int)Math.Round(value * WorkspaceDpi.Of(this) / 96.0); }
             base.OnLayout(args);
             // OnLayout can run during base construction before field initialisers finish, so it
             // stops until the plot exists.
