@@ -16,7 +16,7 @@ namespace SpareDesktopAgent
     internal sealed class EventStore
     {
         // Only the newest items are kept, so the file stays small however long the agent runs.
-        private const int Capacity = 5000;
+        private const int Capacity = 3000;
         private readonly object gate = new object();
         private readonly JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         private readonly List<Dictionary<string, object>> items = new List<Dictionary<string, object>>();
