@@ -57,7 +57,7 @@ namespace SpareDesktopAgent
         {
             // DeviceDpi makes every D() value track the monitor; at 120 DPI the scale is 1.25, so
             // D(30) becomes 38 after rounding.
-            var scale = this.DeviceDpi / 96f;
+            var scale = WorkspaceDpi.Of(this) / 96f;
             int D(int value) { return (int)Math.Round(value * scale); }
             e.Graphics.Clear(hovered ? WorkspaceAppearance.CurrentPalette.SurfaceInteractive : this.BackColor);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
