@@ -191,10 +191,10 @@ namespace SpareDesktopAgent {
         // treated as unknown. Yuan then receives null for every cell instead of showing stale
         // figures.
         NativeEarnings earnings = state.IsBusy || state.VerificationRequired || state.EarningsConnectionFailed ? null : state.Earnings;
-        settledAmounts[0].Text = NativeEarnings.Yuan(earnings == null ? (long?)null : earnings.pendingMicros);
-        settledAmounts[1].Text = NativeEarnings.Yuan(earnings == null ? (long?)null : earnings.availableMicros);
-        settledAmounts[2].Text = NativeEarnings.Yuan(earnings == null ? (long?)null : earnings.paidMicros);
-        settledAmounts[3].Text = NativeEarnings.Yuan(earnings == null ? (long?)null : earnings.todayMicros);
+        settledAmounts[0].Text = NativeEarnings.Yuan(earnings == null ? null : earnings.pendingMicros);
+        settledAmounts[1].Text = NativeEarnings.Yuan(earnings == null ? null : earnings.availableMicros);
+        settledAmounts[2].Text = NativeEarnings.Yuan(earnings == null ? null : earnings.paidMicros);
+        settledAmounts[3].Text = NativeEarnings.Yuan(earnings == null ? null : earnings.todayMicros);
         earningsAccountName.Text = Localizer.T(state.AccountLabel);
         earningsAccountStatus.Text = Localizer.T(state.Message);
         // The status follows a fixed precedence: connection failure first, then still syncing,
@@ -391,6 +391,11 @@ namespace SpareDesktopAgent {
       public string Id;
       public string Name;
       public string Detail;
+      // The store rows of the earlier generation read these; the integration rows test the same ids inline.
+      public bool BrowserMode { get { return Id == "chrome" || Id == "edge"; } }
+      public bool CodexMode { get { return Id == "codex-desktop"; } }
+      public string DetailLine { get { return "待检测 · 请打开 AI 客户端"; } }
+      public Color Color { get { return PaleBlue; } }
 
       public SurfaceDefinition(string id, string name, string detail) {
         Id = id;
@@ -432,10 +437,10 @@ namespace SpareDesktopAgent {
           foreach (Tuple<Control, int> row in rows) {
             row.Item1.Top = NextTop;
             // Gaps are scaled from 96 DPI. For example, a gap of 14 at 144 DPI becomes 21 px.
-            NextTop += row.Item1.Height + (int)Math.Round(row.Item2 * Inner.DeviceDpi / 96.0);
+            NextTop += row.Item1.Height + (int)Math.Round(row.Item2 * DpiScale);
           }
           // Every page except overview gets a 28 px bottom margin, also scaled from 96 DPI.
-          Inner.Height = NextTop + (Inner.Tag as string == "overview" ? 0 : (int)Math.Round(28 * Inner.DeviceDpi / 96.0));
+          Inner.Height = NextTop + (Inner.Tag as string == "overview" ? 0 : (int)Math.Round(28 * DpiScale));
         } finally { arranging = false; }
       }
     }

@@ -16,7 +16,7 @@ namespace SpareDesktopAgent
     {
         private void BuildSignalPage()
         {
-            RoundedPanel signals = new RoundedPanel { Radius = Dp(9), Border = Border, BackColor = Surface };
+            RoundedPanel signals = new RoundedPanel { Radius = Dp(9), BorderColor = Border, BorderWidth = 1, BackColor = Surface };
             string[] names = { "前台窗口", "界面文字", "界面布局", "检测结论" };
             Label[] headings = new Label[4];
             Label[] values = new Label[4];
@@ -74,9 +74,8 @@ namespace SpareDesktopAgent
             };
             signals.Resize += delegate { arrangeSignals(); };
             signals.Layout += delegate { arrangeSignals(); };
-            Page("signals", "当前判断", "这里呈现本地检测链路的依据，不需要切换窗口。", signals);
 
-            RoundedPanel actions = new RoundedPanel { Radius = Dp(9), Border = Border, BackColor = Surface };
+            RoundedPanel actions = new RoundedPanel { Radius = Dp(9), BorderColor = Border, BorderWidth = 1, BackColor = Surface };
             Label actionTitle = MakeLabel("诊断操作", 9.5f, FontStyle.Bold, Teal, Color.Transparent,
                 new Point(Dp(20), Dp(18)), new Size(Dp(180), Dp(24)));
             FlowLayoutPanel commands = new FlowLayoutPanel
@@ -136,9 +135,8 @@ namespace SpareDesktopAgent
             actions.Layout += delegate { arrangeActions(); };
             commands.Layout += delegate { arrangeActions(); };
             diagnosticHint.TextChanged += delegate { arrangeActions(); };
-            Page("diagnostics", "高级诊断", "检测依据、强制预览和本地数据会集中出现在这里。", actions);
 
-            RoundedPanel accountPanel = new RoundedPanel { Radius = Dp(9), Border = Border, BackColor = Surface };
+            RoundedPanel accountPanel = new RoundedPanel { Radius = Dp(9), BorderColor = Border, BorderWidth = 1, BackColor = Surface };
             Label accountTitle = MakeLabel("账户状态", 9.5f, FontStyle.Bold, Teal, Color.Transparent,
                 new Point(Dp(20), Dp(18)), new Size(Dp(180), Dp(24)));
             Label accountCopy = MakeLabel("用户账户只读取官方 Account API，其余能力保持离线可用。", 9, FontStyle.Regular, Muted,
@@ -185,7 +183,7 @@ namespace SpareDesktopAgent
             accountPanel.Resize += delegate { arrangeAccount(); };
             accountPanel.Layout += delegate { arrangeAccount(); };
             accountCommands.Layout += delegate { arrangeAccount(); };
-            Page("account", "账户", "账户会话由官方服务验证，本地状态不能单独创建用户。", accountPanel);
+            Page("account-link", "账户", "账户会话由官方服务验证，本地状态不能单独创建用户。", signals, actions, accountPanel);
         }
 
         private void Page(string key, string title, string copy, params Control[] content)
@@ -248,10 +246,10 @@ namespace SpareDesktopAgent
             bool codex = definition.CodexMode;
             RoundedPanel row = new RoundedPanel { Radius = Dp(9), BackColor = Color.Transparent };
             PictureBox brand = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, BackColor = definition.Color };
-            Label name = MakeLabel(definition.Title, 10f, FontStyle.Bold, MainText);
-            Label detail = MakeLabel(definition.Description, 8.75f, FontStyle.Regular, Muted);
+            Label name = MakeLabel(definition.Name, 10f, FontStyle.Bold, MainText);
+            Label detail = MakeLabel(definition.Detail, 8.75f, FontStyle.Regular, Muted);
             Label status = MakeLabel(definition.DetailLine, 8.75f, FontStyle.Regular, Muted);
-            ToggleSwitch toggle = new ToggleSwitch { Size = new Size(Dp(44), Dp(28)), Checked = definition.Enabled };
+            ToggleSwitch toggle = new ToggleSwitch { Size = new Size(Dp(44), Dp(28)), Checked = core == null || core.IsSurfaceEnabled(definition.Id) };
             toggle.CheckedChanged += delegate
             {
                 // While the updating flag is set, the form is writing core state into the
@@ -335,10 +333,10 @@ namespace SpareDesktopAgent
             return row;
         }
 
-        private void BuildSettingsPage()
+        private void BuildMacSettingsPage()
         {
             Panel body = new Panel { BackColor = Color.Transparent };
-            PageLayout page = new PageLayout(body);
+            PageLayout page = new PageLayout(body, body);
             Action<string> section = delegate(string title)
             {
                 Label label = MakeLabel(title, 10.5f, FontStyle.Bold, Muted);
@@ -501,7 +499,7 @@ namespace SpareDesktopAgent
                 SettingRow("开机启动", "", settingsStartup),
                 SettingRow("高级诊断", "检测依据、强制预览和本地数据。", advanced));
             page.Add(generalGroup, generalGroup.Height, 16);
-            Page("settings-general", "常规设置", "偏好会立即保存到本机。", body);
+            Page("settings", "常规设置", "偏好会立即保存到本机。", body);
             RefreshLocalizedPickerItems();
         }
 
@@ -580,7 +578,7 @@ namespace SpareDesktopAgent
 
         private RoundedPanel SettingGroup(params Panel[] rows)
         {
-            RoundedPanel group = new RoundedPanel { Radius = Dp(9), Border = Border, BackColor = Surface };
+            RoundedPanel group = new RoundedPanel { Radius = Dp(9), BorderColor = Border, BorderWidth = 1, BackColor = Surface };
             // The order of the rows array is the top-to-bottom order. Each row takes the full
             // group width, and the group height is the sum of the row heights, which is 0 for no
             // rows.
@@ -611,9 +609,9 @@ namespace SpareDesktopAgent
             return group;
         }
 
-        private void BuildAccountPage()
+        private void BuildSettlementCardPage()
         {
-            RoundedPanel card = new RoundedPanel { Radius = Dp(16), Border = Border, BackColor = Surface };
+            RoundedPanel card = new RoundedPanel { Radius = Dp(16), BorderColor = Border, BorderWidth = 1, BackColor = Surface };
             Label title = MakeLabel("入账与提现", 12f, FontStyle.Bold, MainText);
             title.Cursor = Cursors.Hand;
             title.Click += delegate { ShowPage("account"); };
@@ -633,7 +631,7 @@ namespace SpareDesktopAgent
             settledStatus = MakeLabel("入账不表示提现申请已通过。", 8.75f, FontStyle.Regular, Muted);
             Panel divider = new Panel { BackColor = Border, Height = 1 };
             Label withdrawalTitle = MakeLabel("提现", 12f, FontStyle.Bold, MainText);
-            withdrawalPanel = new RoundedPanel { Radius = Dp(12), Border = Border, BackColor = Surface, Height = Dp(112) };
+            withdrawalPanel = new WithdrawalPanel { BackColor = Surface, Height = Dp(112) };
             card.Controls.Add(title);
             card.Controls.Add(settledStatus);
             card.Controls.Add(divider);
@@ -705,16 +703,16 @@ namespace SpareDesktopAgent
             actionButtons = new Dictionary<string, Button>();
             toggles = new Dictionary<string, ToggleSwitch>();
 
-            RoundedPanel guide = new RoundedPanel { Radius = Dp(9), Border = Border, BackColor = Surface };
+            RoundedPanel guide = new RoundedPanel { Radius = Dp(9), BorderColor = Border, BorderWidth = 1, BackColor = Surface };
             Label guideTitle = MakeLabel("支持范围", 9.5f, FontStyle.Bold, Teal);
             Label guideDetail = MakeLabel("开启拥有窗口 / 页面，或安装已知容器中的窗口 / 页面。", 9f, FontStyle.Regular, Muted);
             ContextMenuStrip browserMenu = new ContextMenuStrip();
-            foreach (SurfaceDefinition definition in surfaces)
+            foreach (SurfaceDefinition definition in SurfaceDefinitions)
             {
                 if (!definition.BrowserMode) continue;
                 // The id is captured per definition, so each menu item opens its own install page.
                 string id = definition.Id;
-                browserMenu.Items.Add(definition.Title, null, delegate { SpareSetupManager.OpenBrowserInstallPage(id); });
+                browserMenu.Items.Add(definition.Name, null, delegate { SpareSetupManager.OpenBrowserInstallPage(id); });
             }
             // The variable is declared first so the click handler can refer to the button it
             // belongs to when placing the menu under it.
@@ -758,8 +756,8 @@ namespace SpareDesktopAgent
             guide.Layout += delegate { arrangeGuide(); };
             guideButton.FontChanged += delegate { arrangeGuide(); };
 
-            RoundedPanel list = new RoundedPanel { Radius = Dp(9), Border = Border, BackColor = Surface };
-            foreach (SurfaceDefinition definition in surfaces)
+            RoundedPanel list = new RoundedPanel { Radius = Dp(9), BorderColor = Border, BorderWidth = 1, BackColor = Surface };
+            foreach (SurfaceDefinition definition in SurfaceDefinitions)
                 list.Controls.Add(SurfaceRow(definition));
             bool arrangingRows = false;
             Action arrangeRows = delegate

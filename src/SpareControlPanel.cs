@@ -389,7 +389,6 @@ namespace SpareDesktopAgent
             {
                 var originalFont = accountLabel.Font;
                 accountLabel.Font = WorkspaceFont(20f, FontStyle.Bold);
-                accountLabel.AutoSizeMode = AutoSizeMode.GrowAndShrink;
                 accountLabel.AutoSize = true;
                 accountLabel.MaximumSize = new Size(Math.Max(120, card.ClientSize.Width - 64), 34);
                 int width = accountLabel.PreferredWidth;
@@ -674,7 +673,7 @@ namespace SpareDesktopAgent
         {
             PageLayout page = NewPage("diagnostics", "连接与诊断", "查看前台 AI 信号、本地服务和事件账本的实时状态。");
             Button export = FlatCommand("本机记录", SpareMorphIconKind.Chart, Surface, MainText);
-            export.Click += delegate { ShowPage("status"); };
+            export.Click += delegate { ShowPage("activity"); };
             page.Add(export, 38, 14);
             RoundedPanel signals = new RoundedPanel { BackColor = Surface, Radius = 16, Name = "diagnosticSignals" };
             Label surfaceHeading = MakeLabel("前台信号", 9f, FontStyle.Regular, Muted);
@@ -712,7 +711,7 @@ namespace SpareDesktopAgent
             Button ad = FlatCommand("预览广告", SpareMorphIconKind.Preview, PaleBlue, AccentStrong);
             ad.Click += delegate { ShowRepresentativeAdPreview(); };
             Button data = FlatCommand("打开数据目录", SpareMorphIconKind.Folder, Palette.Surface, MainText);
-            data.Click += delegate { ShowPage("status"); };
+            data.Click += delegate { ShowPage("activity"); };
             FlowLayoutPanel commands = CreateCommandFlow(refresh, ad, data);
             diagnosticHint = MakeLabel("每秒自动更新，不会读取对话内容。", 9f, FontStyle.Regular, Muted);
             actions.Controls.AddRange(new Control[] { actionTitle, commands, diagnosticHint });
@@ -742,7 +741,7 @@ namespace SpareDesktopAgent
             accountConnectButton = FlatCommand("登录 Spare", SpareMorphIconKind.Wallet, Accent, AccentText);
             accountConnectButton.Click += delegate
             {
-                ShowPage("account");
+                ShowPage("account-link");
             };
             accountDisconnectButton = FlatCommand("断开账户", SpareMorphIconKind.Connect, Palette.Surface, MainText);
             accountDisconnectButton.Click += delegate
