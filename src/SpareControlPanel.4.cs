@@ -50,7 +50,7 @@ namespace SpareDesktopAgent
                     int contentWidth = Math.Max(1, signals.Width - Dp(40));
                     // Four signals divided into three columns means the fourth starts at left + 3
                     // × column, past the content width. Its bounds come only from FitCopy.
-                    int columnWidth = wide ? contentWidth / 3 : contentWidth;
+                    int columnWidth = wide ? contentWidth / headings.Length : contentWidth;
                     int rowTop = Dp(18);
                     int height = 0;
                     for (int i = 0; i < headings.Length; i++)
@@ -103,7 +103,7 @@ namespace SpareDesktopAgent
                 SetDiagnosticHint("已打开 6 秒的本地原生预览。");
             }));
             commands.Controls.Add(PillButton("数据夹", delegate { if (core != null) OpenDataFolder(); }));
-            diagnosticHint = MakeLabel("结果会显示在这里。", 8.75f, FontStyle.Regular, Muted,
+            Label diagnosticHint = this.diagnosticHint = MakeLabel("结果会显示在这里。", 8.75f, FontStyle.Regular, Muted,
                 Color.Transparent, new Point(Dp(20), Dp(104)), new Size(Dp(180), Dp(24)));
             actions.Controls.Add(actionTitle);
             actions.Controls.Add(commands);
@@ -141,7 +141,7 @@ namespace SpareDesktopAgent
                 new Point(Dp(20), Dp(18)), new Size(Dp(180), Dp(24)));
             Label accountCopy = MakeLabel("用户账户只读取官方 Account API，其余能力保持离线可用。", 9, FontStyle.Regular, Muted,
                 Color.Transparent, new Point(Dp(20), Dp(50)), new Size(Dp(720), Dp(24)));
-            accountStatus = MakeLabel("未连接", 9f, FontStyle.Regular, MainText, Color.Transparent,
+            Label accountStatus = this.accountStatus = MakeLabel("未连接", 9f, FontStyle.Regular, MainText, Color.Transparent,
                 new Point(Dp(20), Dp(84)), new Size(Dp(720), Dp(24)));
             FlowLayoutPanel accountCommands = new FlowLayoutPanel
             {

@@ -111,8 +111,8 @@ namespace SpareDesktopAgent
             BuildEarningsPage();
             BuildAccountPage();
             accountUiInitialized = true;
-            // The earlier generation's device-link panel is built first; the diagnostics page then
-            // takes the shared fields, and the older labels follow them so both stay current.
+            // The earlier generation's device-link panel is built first and lays out its own labels;
+            // the diagnostics page then takes the shared fields, and the older labels follow them.
             BuildSignalPage();
             Label linkStatus = accountStatus, linkHint = diagnosticHint;
             BuildSettingsPage();
@@ -122,6 +122,8 @@ namespace SpareDesktopAgent
             BuildSetupPage();
             BuildAiExperiencePage();
             languagePicker = settingsLanguage;
+            // Page columns start at the top edge; every page begins a little below it.
+            foreach (Panel page in pages.Values) page.Controls[0].Top = Dp(24);
             frequencySaveDebounce.Tick += delegate
             {
                 frequencySaveDebounce.Stop();
@@ -326,8 +328,6 @@ namespace SpareDesktopAgent
         private void BuildOverviewPage()
         {
             overviewPage = NewPage("overview", "概览", "");
-            // The overview has no page header, so a spacer keeps the hero off the window edge.
-            overviewPage.Add(new Panel { BackColor = Canvas }, Dp(28), 0);
             RoundedPanel hero = new RoundedPanel { BackColor = Surface, Radius = 18, Name = "overviewHero" };
             heroStatus = MakeLabel("Spare 已开启", 20f, FontStyle.Bold, MainText);
             heroServiceCopy = MakeLabel("AI 生成时自动工作", 10f, FontStyle.Regular, Muted);
@@ -417,7 +417,7 @@ namespace SpareDesktopAgent
             };
             setupHint.TextChanged += delegate { FitCopy(setupHint, 24, 58, Math.Max(1, card.ClientSize.Width - 48)); card.Height = Math.Max(110, setupHint.Bottom + 20); };
             page.Add(card, 110, 18);
-            RoundedPanel rows = new RoundedPanel { BackColor = Surface, Radius = 16, Name = "setupIntegrations" };
+            RoundedPanel rows = new RoundedPanel { BackColor = Surface, Radius = 16, Name = "setupIntegrations", Width = 840 };
             var entries = new[] { Tuple.Create("chrome", "Chrome 扩展"), Tuple.Create("edge", "Microsoft Edge 扩展"), Tuple.Create("codex-desktop", "Codex 集成") };
             for (int index = 0; index < entries.Length; index++)
             {
@@ -430,6 +430,8 @@ namespace SpareDesktopAgent
                     else OpenIntegrationAction(SurfaceDefinitions.First(item => item.Id == id));
                 };
                 rows.Controls.Add(BuildSettingRow(entries[index].Item2, browser ? SpareSetupManager.BrowserExtensionStatus(id) : "让 Codex 桌面任务进入等待识别", open, index * 58));
+                // The row places its trailing control for a toggle; a command is wider, so it is right-aligned here.
+                open.Left = 840 - open.Width - 18;
             }
             page.Add(rows, entries.Length * 58, 0);
         }
@@ -576,6 +578,10 @@ namespace SpareDesktopAgent
         {
             Button button = FlatCommand(text, SpareMorphIconKind.Connect, PaleBlue, AccentStrong);
             button.Click += click;
+            // Pills grow with their caption, like the commands of CreateCommandFlow.
+            button.AutoSize = true;
+            button.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            button.MinimumSize = new Size(Dp(96), Dp(38));
             return button;
         }
 

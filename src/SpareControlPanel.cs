@@ -114,7 +114,7 @@ namespace SpareDesktopAgent
         private RoundedPanel BuildPickerCard(string title, string detail, ComboBox picker,
                                              FlowLayoutPanel commands = null, Label hint = null)
         {
-            RoundedPanel card = new RoundedPanel { BackColor = Surface, Radius = 16, Width = 840 };
+            RoundedPanel card = new RoundedPanel { BackColor = Surface, Radius = 16, Width = 840, Height = 144 };
             Label heading = MakeLabel(title, 11f, FontStyle.Bold, MainText);
             Label copy = MakeLabel(detail, 9f, FontStyle.Regular, Muted);
             card.Controls.AddRange(new Control[] { heading, copy, picker });
@@ -228,7 +228,7 @@ namespace SpareDesktopAgent
             var accountLogo = WorkspaceBrandImages.Create("spare");
             Label productName = MakeLabel("Spare", 26f, FontStyle.Bold, MainText);
             productName.TextAlign = ContentAlignment.MiddleCenter;
-            card.Controls.AddRange(new Control[] { accountLogo, productName });
+            accountLogo.Visible = productName.Visible = false; card.Controls.AddRange(new Control[] { accountLogo, productName });
             accountLabel = MakeLabel("游客账户", 20f, FontStyle.Bold, MainText);
             accountLabel.TextAlign = ContentAlignment.MiddleCenter;
             accountLabel.Location = new Point(30, 28);
@@ -319,7 +319,7 @@ namespace SpareDesktopAgent
                 // at x 732. The labels start at 744 with width min(180, 84) = 84.
                 int rightLabelWidth = Math.Max(96, Math.Max(confirmationLabel.PreferredWidth,
                     Math.Max(emailLabel.PreferredWidth, codeLabel.PreferredWidth)) + 10);
-                accountLegal.Location = new Point(36, 238);
+                accountLegal.Location = new Point(36, 278);
                 accountLegal.MaximumSize = new Size(Math.Max(280,
                     card.ClientSize.Width - rightLabelWidth - 48), 38);
                 accountLegal.Size = accountLegal.PreferredSize;
@@ -337,7 +337,6 @@ namespace SpareDesktopAgent
                 // The card must already have a parent when arrangeCard runs, which is why page.Add
                 // comes before the first arrangeCard call and before the handlers are hooked. The
                 // parent gets 24 px more than the card.
-                card.Parent.Height = accountHeight + 24;
                 accountEmail.SetBounds(36, 116,
                     Math.Max(0, card.ClientSize.Width - rightLabelWidth - 48), 34);
                 accountPassword.SetBounds(36, 170,
@@ -367,6 +366,8 @@ namespace SpareDesktopAgent
                 accountActions.Location = new Point(36, accountError.Visible ? (accountVisible
                     ? (registerMode ? 386 : 338) : (accountCode.Visible ? 356 : 326)) : (accountVisible
                         ? (registerMode ? 330 : 282) : (accountCode.Visible ? 302 : 272)));
+                // The actions wrap onto a second row of alternatives; the card grows to hold them.
+                card.Height = Math.Max(card.Height, accountActions.Bottom + 24);
             };
             // arrangeCard sets card.Height and the bounds of every child, so without this flag its
             // own SizeChanged, VisibleChanged and FontChanged events would call it again
