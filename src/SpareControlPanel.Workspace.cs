@@ -127,12 +127,14 @@ namespace SpareDesktopAgent
             frequencySaveDebounce.Tick += delegate
             {
                 frequencySaveDebounce.Stop();
-                if (core != null && frequencyPicker.SelectedIndex >= 0) core.SetFrequency(FrequencyFromIndex(frequencyPicker.SelectedIndex));
+                // A refresh that only shows the stored value is not saved again.
+                if (core != null && frequencyPicker.SelectedIndex >= 0 && FrequencyFromIndex(frequencyPicker.SelectedIndex) != core.GetPreferences().Frequency)
+                    core.SetFrequency(FrequencyFromIndex(frequencyPicker.SelectedIndex));
             };
             adSourceSaveDebounce.Tick += delegate
             {
                 adSourceSaveDebounce.Stop();
-                if (core == null || adSourcePicker.SelectedIndex < 0) return;
+                if (core == null || adSourcePicker.SelectedIndex < 0 || Sources[adSourcePicker.SelectedIndex] == core.GetDashboardSnapshot().AdSource) return;
                 core.SetAdSource(Sources[adSourcePicker.SelectedIndex]);
                 SetExperienceHint("广告源已保存，下一次等待会话生效。");
             };
@@ -221,7 +223,8 @@ namespace SpareDesktopAgent
             logo.SetBounds(Dp(18), Dp(18), Dp(30), Dp(30));
             Label brand = MakeLabel("Spare", 15f, FontStyle.Bold, MainText);
             brand.Location = new Point(Dp(54), Dp(18));
-            statusLabel = MakeLabel("● 已开启", 8.5f, FontStyle.Regular, Muted);
+            statusLabel = MakeLabel("", 8.5f, FontStyle.Regular, Muted);
+            statusLabel.Text = "● " + Localizer.T("已开启");
             workspaceBrandHeader.Controls.AddRange(new Control[] { logo, brand, statusLabel });
             workspaceBody = new Panel { BackColor = NavigationSurface };
             workspaceRail = new Panel { BackColor = NavigationSurface };
@@ -396,7 +399,9 @@ namespace SpareDesktopAgent
             integrations.Click += delegate { ShowPage("integrations"); };
             Button store = FlatCommand("体验工坊", SpareMorphIconKind.Browser, PaleBlue, AccentStrong);
             store.Click += delegate { ShowPage("store"); };
-            page.Add(CreateCommandFlow(integrations, store), 52, 0);
+            FlowLayoutPanel commands = CreateCommandFlow(integrations, store);
+            commands.WrapContents = false;
+            page.Add(commands, 52, 0);
         }
 
         private void BuildSetupPage()
