@@ -336,7 +336,7 @@ namespace SpareDesktopAgent
                 card.Height = accountHeight;
                 // The card must already have a parent when arrangeCard runs, which is why page.Add
                 // comes before the first arrangeCard call and before the handlers are hooked. The
-                // parent gets 24 px more than the card.
+                // page layout restacks the rows below whenever the card height changes.
                 accountEmail.SetBounds(36, 116,
                     Math.Max(0, card.ClientSize.Width - rightLabelWidth - 48), 34);
                 accountPassword.SetBounds(36, 170,
