@@ -136,6 +136,8 @@ namespace SpareDesktopAgent
                 }
                 if (hint != null)
                 {
+                    // The natural width of the commands is measured without the width pinned above.
+                    if (commands != null) commands.MinimumSize = commands.MaximumSize = Size.Empty;
                     int commandWidth = commands == null ? 0 : commands.PreferredSize.Width;
                     int hintWidth = card.ClientSize.Width - 274 - commandWidth - 12;
                     // The font is reset before measuring so the measured width matches the font
@@ -171,9 +173,11 @@ namespace SpareDesktopAgent
                     {
                         // The hint sits directly left of the right-aligned command flow, with a 12
                         // px gap.
-                        int actionLeft = card.ClientSize.Width - 24 - commands.Width;
+                        int actionLeft = card.ClientSize.Width - 24 - commandWidth;
+                        commands.MinimumSize = commands.MaximumSize = new Size(commandWidth, 42);
                         commands.Location = new Point(actionLeft, 82);
                         hint.SetBounds(actionLeft - 12 - hintReserve, 86, hintReserve, 22);
+                        commandLeft = actionLeft;
                     }
                     else
                     {
