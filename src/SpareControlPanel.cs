@@ -114,7 +114,7 @@ namespace SpareDesktopAgent
         private RoundedPanel BuildPickerCard(string title, string detail, ComboBox picker,
                                              FlowLayoutPanel commands = null, Label hint = null)
         {
-            RoundedPanel card = new RoundedPanel { BackColor = Surface, Radius = 16, Width = 840 };
+            RoundedPanel card = new RoundedPanel { BackColor = Surface, Radius = 16, Width = 840, Height = 144 };
             Label heading = MakeLabel(title, 11f, FontStyle.Bold, MainText);
             Label copy = MakeLabel(detail, 9f, FontStyle.Regular, Muted);
             card.Controls.AddRange(new Control[] { heading, copy, picker });
@@ -136,6 +136,8 @@ namespace SpareDesktopAgent
                 }
                 if (hint != null)
                 {
+                    // The natural width of the commands is measured without the width pinned above.
+                    if (commands != null) commands.MinimumSize = commands.MaximumSize = Size.Empty;
                     int commandWidth = commands == null ? 0 : commands.PreferredSize.Width;
                     int hintWidth = card.ClientSize.Width - 274 - commandWidth - 12;
                     // The font is reset before measuring so the measured width matches the font
@@ -171,9 +173,11 @@ namespace SpareDesktopAgent
                     {
                         // The hint sits directly left of the right-aligned command flow, with a 12
                         // px gap.
-                        int actionLeft = card.ClientSize.Width - 24 - commands.Width;
+                        int actionLeft = card.ClientSize.Width - 24 - commandWidth;
+                        commands.MinimumSize = commands.MaximumSize = new Size(commandWidth, 42);
                         commands.Location = new Point(actionLeft, 82);
                         hint.SetBounds(actionLeft - 12 - hintReserve, 86, hintReserve, 22);
+                        commandLeft = actionLeft;
                     }
                     else
                     {
@@ -228,7 +232,7 @@ namespace SpareDesktopAgent
             var accountLogo = WorkspaceBrandImages.Create("spare");
             Label productName = MakeLabel("Spare", 26f, FontStyle.Bold, MainText);
             productName.TextAlign = ContentAlignment.MiddleCenter;
-            card.Controls.AddRange(new Control[] { accountLogo, productName });
+            accountLogo.Visible = productName.Visible = false; card.Controls.AddRange(new Control[] { accountLogo, productName });
             accountLabel = MakeLabel("游客账户", 20f, FontStyle.Bold, MainText);
             accountLabel.TextAlign = ContentAlignment.MiddleCenter;
             accountLabel.Location = new Point(30, 28);
@@ -319,7 +323,7 @@ namespace SpareDesktopAgent
                 // at x 732. The labels start at 744 with width min(180, 84) = 84.
                 int rightLabelWidth = Math.Max(96, Math.Max(confirmationLabel.PreferredWidth,
                     Math.Max(emailLabel.PreferredWidth, codeLabel.PreferredWidth)) + 10);
-                accountLegal.Location = new Point(36, 238);
+                accountLegal.Location = new Point(36, 278);
                 accountLegal.MaximumSize = new Size(Math.Max(280,
                     card.ClientSize.Width - rightLabelWidth - 48), 38);
                 accountLegal.Size = accountLegal.PreferredSize;
@@ -336,8 +340,7 @@ namespace SpareDesktopAgent
                 card.Height = accountHeight;
                 // The card must already have a parent when arrangeCard runs, which is why page.Add
                 // comes before the first arrangeCard call and before the handlers are hooked. The
-                // parent gets 24 px more than the card.
-                card.Parent.Height = accountHeight + 24;
+                // page layout restacks the rows below whenever the card height changes.
                 accountEmail.SetBounds(36, 116,
                     Math.Max(0, card.ClientSize.Width - rightLabelWidth - 48), 34);
                 accountPassword.SetBounds(36, 170,
@@ -367,6 +370,8 @@ namespace SpareDesktopAgent
                 accountActions.Location = new Point(36, accountError.Visible ? (accountVisible
                     ? (registerMode ? 386 : 338) : (accountCode.Visible ? 356 : 326)) : (accountVisible
                         ? (registerMode ? 330 : 282) : (accountCode.Visible ? 302 : 272)));
+                // The actions wrap onto a second row of alternatives; the card grows to hold them.
+                card.Height = Math.Max(card.Height, accountActions.Bottom + 24);
             };
             // arrangeCard sets card.Height and the bounds of every child, so without this flag its
             // own SizeChanged, VisibleChanged and FontChanged events would call it again
@@ -389,7 +394,6 @@ namespace SpareDesktopAgent
             {
                 var originalFont = accountLabel.Font;
                 accountLabel.Font = WorkspaceFont(20f, FontStyle.Bold);
-                accountLabel.AutoSizeMode = AutoSizeMode.GrowAndShrink;
                 accountLabel.AutoSize = true;
                 accountLabel.MaximumSize = new Size(Math.Max(120, card.ClientSize.Width - 64), 34);
                 int width = accountLabel.PreferredWidth;
@@ -674,7 +678,7 @@ namespace SpareDesktopAgent
         {
             PageLayout page = NewPage("diagnostics", "连接与诊断", "查看前台 AI 信号、本地服务和事件账本的实时状态。");
             Button export = FlatCommand("本机记录", SpareMorphIconKind.Chart, Surface, MainText);
-            export.Click += delegate { ShowPage("status"); };
+            export.Click += delegate { ShowPage("activity"); };
             page.Add(export, 38, 14);
             RoundedPanel signals = new RoundedPanel { BackColor = Surface, Radius = 16, Name = "diagnosticSignals" };
             Label surfaceHeading = MakeLabel("前台信号", 9f, FontStyle.Regular, Muted);
@@ -712,7 +716,7 @@ namespace SpareDesktopAgent
             Button ad = FlatCommand("预览广告", SpareMorphIconKind.Preview, PaleBlue, AccentStrong);
             ad.Click += delegate { ShowRepresentativeAdPreview(); };
             Button data = FlatCommand("打开数据目录", SpareMorphIconKind.Folder, Palette.Surface, MainText);
-            data.Click += delegate { ShowPage("status"); };
+            data.Click += delegate { ShowPage("activity"); };
             FlowLayoutPanel commands = CreateCommandFlow(refresh, ad, data);
             diagnosticHint = MakeLabel("每秒自动更新，不会读取对话内容。", 9f, FontStyle.Regular, Muted);
             actions.Controls.AddRange(new Control[] { actionTitle, commands, diagnosticHint });
@@ -742,7 +746,7 @@ namespace SpareDesktopAgent
             accountConnectButton = FlatCommand("登录 Spare", SpareMorphIconKind.Wallet, Accent, AccentText);
             accountConnectButton.Click += delegate
             {
-                ShowPage("account");
+                ShowPage("account-link");
             };
             accountDisconnectButton = FlatCommand("断开账户", SpareMorphIconKind.Connect, Palette.Surface, MainText);
             accountDisconnectButton.Click += delegate
