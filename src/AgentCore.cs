@@ -41,7 +41,7 @@ namespace SpareDesktopAgent
 
         private bool MonitoringEnabled
         {
-            get { return settings.ShouldMonitor(SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline); }
+            get { return settings.ShouldMonitor(PowerSource.OnBattery); }
         }
 
         public event EventHandler LanguageChanged;
