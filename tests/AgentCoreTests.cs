@@ -29,7 +29,6 @@ namespace SpareDesktopAgent.Tests
         {
             core.Dispose();
             foreach (Process window in windows) { try { window.Kill(); } catch { } window.Dispose(); }
-            if (windows.Count > 0) Process.Start("xprop", "-root -remove _NET_ACTIVE_WINDOW").WaitForExit();
             Environment.SetEnvironmentVariable("SPARE_UIA_TREE", null);
             home.Dispose();
         }
@@ -64,7 +63,7 @@ namespace SpareDesktopAgent.Tests
 
         private List<Dictionary<string, object>> Events(long since = 0)
         {
-            return ((object[])Call(17323, "/events?since=" + since)["events"]).Cast<Dictionary<string, object>>().ToList();
+            return ((System.Collections.IEnumerable)Call(17323, "/events?since=" + since)["events"]).Cast<Dictionary<string, object>>().ToList();
         }
 
         /// <summary>An X11 window whose process is named like an AI app ("kimi"), made the foreground window.</summary>
@@ -76,8 +75,9 @@ namespace SpareDesktopAgent.Tests
             windows.Add(Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false }));
             IntPtr handle = IntPtr.Zero;
             PollUntil(() => (handle = WindowInspector.GetForegroundIdentity().ProcessName == "kimi" ? WindowInspector.GetForegroundIdentity().Handle : IntPtr.Zero) != IntPtr.Zero);
-            // The stand-in follows _NET_ACTIVE_WINDOW, so the card shown later does not take the foreground.
-            Process.Start("xprop", "-root -f _NET_ACTIVE_WINDOW 32x -set _NET_ACTIVE_WINDOW 0x" + handle.ToInt64().ToString("x")).WaitForExit();
+            // With no window manager the topmost window counts as the foreground unless one has the
+            // input focus; focused, the app stays in front of the card that does not take focus.
+            Process.Start("xdotool", "windowfocus --sync " + handle.ToInt64()).WaitForExit();
             return handle;
         }
 
@@ -136,7 +136,7 @@ namespace SpareDesktopAgent.Tests
             Assert.Equal(17321, Call(17321, "/health")["port"]);
             Assert.Equal(false, Call(17321, "/event", "{\"state\":\"thinking\"}")["ok"]);
             Assert.Equal(true, Call(17321, "/event", "{\"state\":\"waiting\",\"source\":\"codex\"}")["ok"]);
-            var events = (object[])Call(17321, "/events?since=0")["events"];
+            var events = ((System.Collections.IEnumerable)Call(17321, "/events?since=0")["events"]).Cast<object>();
             Assert.Equal("codex", ((Dictionary<string, object>)events.Single())["platformId"]);
         }
 
