@@ -111,6 +111,10 @@ static Window topmost(void)
         if (XGetWindowAttributes(dpy, children[i], &a) && a.map_state == IsViewable
             && !a.override_redirect && a.class == InputOutput) {
             Window c = client_of(children[i], 2);
+            /* A tool window (Windows' WS_EX_TOOLWINDOW, such as a card that never takes focus)
+               is not the foreground until activated, and nothing activates without a manager. */
+            if (cardinal(c ? c : children[i], "_NET_WM_WINDOW_TYPE", XA_ATOM)
+                == (long)XInternAtom(dpy, "_NET_WM_WINDOW_TYPE_UTILITY", False)) continue;
             found = c ? c : children[i];
         }
     }
