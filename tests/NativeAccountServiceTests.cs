@@ -98,7 +98,7 @@ namespace SpareDesktopAgent.Tests
                 await account.VerifyAsync((code[0] - '0' + 1) % 10 + code.Substring(1));
             }
             Assert.Equal(message, account.State.Error);
-            // A wrong code keeps the code entry open; a refused form never reaches the service.
+            // A wrong code keeps the code entry open for another try; a refused form asks for no code.
             Assert.Equal(wrongCode, account.State.VerificationRequired);
             Assert.True(account.State.IsGuest);
         }
