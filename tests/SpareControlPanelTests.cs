@@ -6,6 +6,7 @@ using Xunit;
 
 namespace SpareDesktopAgent.Tests
 {
+    [Collection(ServiceFixture.Collection)]
     public class SpareControlPanelTests
     {
         private static readonly string[] PageKeys = { "overview", "installer", "integrations", "experience", "earnings", "activity",
