@@ -317,11 +317,11 @@ namespace SpareDesktopAgent
                 productName.SetBounds((card.ClientSize.Width - 320) / 2, 170, 320, 38);
                 foreach (Label fieldLabel in new[] { emailLabel, passwordLabel, codeLabel, confirmationLabel })
                     ApplyWorkspaceMeasuredFonts(fieldLabel);
-                // The field column leaves room for the widest of the confirmation, email and code
+                // The field column leaves room for the widest of the confirmation, password, email and code
                 // labels, plus 10, with a floor of 96. Example: client width 840 with 80 px labels
                 // gives rightLabelWidth 96. The inputs are then 840 − 96 − 48 = 696 wide, ending
                 // at x 732. The labels start at 744 with width min(180, 84) = 84.
-                int rightLabelWidth = Math.Max(96, Math.Max(confirmationLabel.PreferredWidth,
+                int rightLabelWidth = Math.Max(96, Math.Max(Math.Max(confirmationLabel.PreferredWidth, passwordLabel.PreferredWidth),
                     Math.Max(emailLabel.PreferredWidth, codeLabel.PreferredWidth)) + 10);
                 accountLegal.Location = new Point(36, 278);
                 accountLegal.MaximumSize = new Size(Math.Max(280,
