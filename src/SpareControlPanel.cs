@@ -360,8 +360,11 @@ namespace SpareDesktopAgent
                     Math.Min(180, card.ClientSize.Width - accountPassword.Right - 24), 24);
                 confirmationLabel.SetBounds(Math.Max(440, accountConfirmation.Right + 12), labelTop + 108,
                     Math.Min(180, card.ClientSize.Width - accountConfirmation.Right - 24), 24);
-                codeLabel.SetBounds(Math.Max(440, accountCode.Right + 12), 176,
+                codeLabel.SetBounds(Math.Max(440, accountCode.Right + 12), accountCode.Top + 6,
                     Math.Min(180, card.ClientSize.Width - accountCode.Right - 24), 24);
+                // A label shows only beside its own input, not over the space a hidden one leaves.
+                emailLabel.Visible = accountEmail.Visible; passwordLabel.Visible = accountPassword.Visible;
+                confirmationLabel.Visible = accountConfirmation.Visible; codeLabel.Visible = accountCode.Visible;
                 accountError.SetBounds(36, accountVisible
                     ? (registerMode ? 338 : 290) : (accountCode.Visible ? 308 : 278),
                     Math.Max(0, card.ClientSize.Width - 72), 44);

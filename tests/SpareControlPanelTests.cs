@@ -93,6 +93,23 @@ namespace SpareDesktopAgent.Tests
         }
 
         [Fact]
+        public void AccountFieldLabelsShowOnlyBesideTheirInputsAndInsideTheCard()
+        {
+            using (SpareControlPanel panel = Isolated())
+            {
+                Control card = panel.Controls.Find("accountCard", true).Single();
+                string[] captions = new[] { "邮箱地址", "密码（至少 8 位）", "确认密码", "6 位验证码" }.Select(Localizer.T).ToArray();
+                panel.PrepareUiVerification(new NativeAccountState { IsGuest = true }, "account", 0);
+                Assert.All(card.Controls.OfType<Label>().Where(label => captions.Contains(label.Text) && label.Visible),
+                    label => Assert.True(label.Right <= card.ClientSize.Width, label.Text));
+                panel.PrepareUiVerification(new NativeAccountState { IsGuest = true, VerificationRequired = true }, "account", 0);
+                Label code = card.Controls.OfType<Label>().Single(label => captions.Contains(label.Text) && label.Visible);
+                Assert.Equal(captions[3], code.Text);
+                Assert.Equal(Field<TextBox>(panel, "accountCode").Top + 6, code.Top);
+            }
+        }
+
+        [Fact]
         public void LivePanelSavesSettingsAndHidesOnClose()
         {
             using (AgentCore core = new AgentCore())
