@@ -142,6 +142,8 @@ namespace SpareDesktopAgent
             // updates the core setting.
             toggle.CheckedChanged += (_, __) => { core.SetSurfaceEnabled(definition.Id, toggle.Checked); if (toggle.Checked) SmartSetupCoordinator.RequestInstall("desktop-toggle", false); RefreshFromCore(); };
             row.Controls.Add(toggle);
+            // ArrangeRow places the toggle across only; it sits in the middle of the row's height.
+            toggle.Top = (row.Height - toggle.Height) / 2;
             // Only chrome and edge count as browsers here. They and codex-desktop get the "配置扩展"
             // action and reserve 128 px left of the toggle for it.
             bool browser = definition.Id == "chrome" || definition.Id == "edge";

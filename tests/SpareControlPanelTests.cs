@@ -110,6 +110,17 @@ namespace SpareDesktopAgent.Tests
         }
 
         [Fact]
+        public void IntegrationTogglesSitInTheMiddleOfTheirRows()
+        {
+            using (SpareControlPanel panel = Isolated())
+            {
+                panel.PrepareUiVerification(new NativeAccountState(), "integrations", 0);
+                foreach (ToggleSwitch toggle in Field<Dictionary<string, ToggleSwitch>>(panel, "surfaceToggles").Values)
+                    Assert.Equal(toggle.Parent.Height - toggle.Bottom, toggle.Top);
+            }
+        }
+
+        [Fact]
         public void LivePanelSavesSettingsAndHidesOnClose()
         {
             using (AgentCore core = new AgentCore())
