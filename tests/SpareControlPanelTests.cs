@@ -121,6 +121,24 @@ namespace SpareDesktopAgent.Tests
         }
 
         [Fact]
+        public void LanguageSwitchSavesNothingElseAndCanGoBackToSystem()
+        {
+            using (new TemporaryDataHome())
+            using (AgentCore core = new AgentCore())
+            using (NativeAccountService account = new NativeAccountService())
+            using (SpareControlPanel panel = new SpareControlPanel(core, account, true))
+            {
+                panel.Show();
+                ComboBox language = (ComboBox)panel.Controls.Find("settingsLanguage", true).Single();
+                language.SelectedIndex = 2;
+                ((ComboBox)panel.Controls.Find("settingsStyle", true).Single()).SelectedIndex = 0;
+                language.SelectedIndex = 0;
+                Assert.Equal("system", core.GetLanguage());
+                Assert.Equal("notification", core.GetPreferences().Style);
+            }
+        }
+
+        [Fact]
         public void LivePanelSavesSettingsAndHidesOnClose()
         {
             using (AgentCore core = new AgentCore())
