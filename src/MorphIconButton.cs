@@ -58,6 +58,8 @@ namespace SpareDesktopAgent
                 ? FlatAppearance.MouseDownBackColor
                 : over && !FlatAppearance.MouseOverBackColor.IsEmpty ? FlatAppearance.MouseOverBackColor : BackColor;
             Color ink = Enabled ? ForeColor : WorkspaceAppearance.CurrentPalette.TextTertiary;
+            // A hover or press face as light as the ink (white text on a pale face) would hide the caption.
+            if (Math.Abs(face.GetBrightness() - ink.GetBrightness()) < 0.3f) face = BackColor;
             RectangleF bounds = new RectangleF(0, 0, Width - 1, Height - 1);
             using (GraphicsPath path = RoundedPanel.Outline(bounds, CornerRadius))
             {
