@@ -43,7 +43,9 @@ namespace SpareDesktopAgent
         internal static void Apply(Control control)
         {
             if (control == null) return;
-            if (!(control is TextBox) && !string.IsNullOrEmpty(control.Text))
+            // A box's text is the user's, and a picker's is its selection: its items are
+            // relabelled by their owner.
+            if (!(control is TextBox) && !(control is ListControl) && !string.IsNullOrEmpty(control.Text))
             {
                 string source = sources.GetValue(control, item => SourceOf(item.Text));
                 control.Text = T(source);

@@ -398,15 +398,10 @@ namespace SpareDesktopAgent
                 string language = LanguageFromIndex(settingsLanguage.SelectedIndex);
                 if (core != null) core.SetLanguage(language);
                 else Localizer.SetLanguage(language);
-                // Apply also sets each picker's Text, which selects the item it showed at the first
-                // switch; that is no user choice, so nothing is saved and the stored values come back.
-                updating = true;
                 Localizer.Apply(this);
-                updating = false;
                 // Localizer.Apply does not cover picker items, so their text is rebuilt
                 // separately.
                 RefreshLocalizedPickerItems();
-                if (core != null) RefreshFromCore();
             };
 
             FlowLayoutPanel appearance = new FlowLayoutPanel
