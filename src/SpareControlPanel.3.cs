@@ -437,10 +437,10 @@ namespace SpareDesktopAgent {
           foreach (Tuple<Control, int> row in rows) {
             row.Item1.Top = NextTop;
             // Gaps are scaled from 96 DPI. For example, a gap of 14 at 144 DPI becomes 21 px.
-            NextTop += row.Item1.Height + (int)Math.Round(row.Item2 * DpiScale);
+            NextTop += row.Item1.Height + (int)Math.Round(row.Item2 * WorkspaceDpi.Of(Inner) / 96.0);
           }
           // Every page except overview gets a 28 px bottom margin, also scaled from 96 DPI.
-          Inner.Height = NextTop + (Inner.Tag as string == "overview" ? 0 : (int)Math.Round(28 * DpiScale));
+          Inner.Height = NextTop + (Inner.Tag as string == "overview" ? 0 : (int)Math.Round(28 * WorkspaceDpi.Of(Inner) / 96.0));
         } finally { arranging = false; }
       }
     }

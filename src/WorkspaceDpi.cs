@@ -10,10 +10,13 @@ namespace SpareDesktopAgent
     /// </summary>
     internal static class WorkspaceDpi
     {
+        private static bool missing;
+
         internal static int Of(Control control)
         {
+            if (missing) return 96;
             try { return DeviceDpi(control); }
-            catch (MissingMethodException) { return 96; }
+            catch (MissingMethodException) { missing = true; return 96; }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
