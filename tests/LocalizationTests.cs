@@ -1,0 +1,49 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace SpareDesktopAgent.Tests
+{
+    public sealed class LocalizationTests
+    {
+        // Chinese strings that legitimately stay as written in every language (product names with
+        // no English or French form).
+        private static readonly HashSet<string> KeptAsWritten = new HashSet<string>();
+
+        [Fact]
+        public void EveryChineseStringInTheSourceHasEnglishAndFrench()
+        {
+            string root = System.AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "src", "Localizer.cs"))) root = Path.GetDirectoryName(root);
+            var literal = new Regex("\"((?:[^\"\\\\\\n]|\\\\.)*)\"");
+            var chinese = new Regex("[\\u3000-\\u303f\\u3400-\\u9fff\\uff00-\\uffef]");
+            var missing = new List<string>();
+            try
+            {
+                foreach (string language in new[] { "en", "fr" })
+                {
+                    Localizer.SetLanguage(language);
+                    foreach (string file in Directory.GetFiles(Path.Combine(root, "src"), "*.cs"))
+                        foreach (string line in File.ReadAllLines(file))
+                        {
+                            string code = line.TrimStart();
+                            if (code.StartsWith("//") || code.StartsWith("*")) continue;
+                            foreach (Match match in literal.Matches(line))
+                            {
+                                if (!chinese.IsMatch(match.Value)) continue;
+                                string text = Regex.Unescape(match.Groups[1].Value);
+                                if (!KeptAsWritten.Contains(text) && Localizer.T(text) == text)
+                                    missing.Add(language + " " + Path.GetFileName(file) + ": " + text);
+                            }
+                        }
+                }
+            }
+            finally
+            {
+                Localizer.SetLanguage("zh-Hans");
+            }
+            Assert.Empty(missing);
+        }
+    }
+}
