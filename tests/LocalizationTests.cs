@@ -7,9 +7,12 @@ namespace SpareDesktopAgent.Tests
 {
     public sealed class LocalizationTests
     {
-        // Chinese strings that legitimately stay as written in every language (product names with
-        // no English or French form).
-        private static readonly HashSet<string> KeptAsWritten = new HashSet<string>();
+        // Chinese strings that stay as written in every language: the language picker's own name
+        // for Chinese, and words the detector matches against AI apps' controls (never shown).
+        private static readonly HashSet<string> KeptAsWritten = new HashSet<string>
+        {
+            "简体中文", "停止", "中止", "取消生成", "生成中", "正在生成", "思考", "加载"
+        };
 
         [Fact]
         public void EveryChineseStringInTheSourceHasEnglishAndFrench()
