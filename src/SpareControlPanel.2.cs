@@ -172,7 +172,7 @@ namespace SpareDesktopAgent
             var apps = new[] { ("DeepSeek", "https://chat.deepseek.com/"), ("豆包", "https://www.doubao.com/"), ("Kimi", "https://www.kimi.com/"), ("千问", "https://www.qianwen.com/") };
             foreach (var app in apps)
             {
-                var button = FlatCommand(app.Item1 + " · " + Localizer.T("网页版"), SpareMorphIconKind.Browser, Palette.Surface, MainText);
+                var button = FlatCommand(Localizer.T(app.Item1) + " · " + Localizer.T("网页版"), SpareMorphIconKind.Browser, Palette.Surface, MainText);
                 button.Size = new Size(148, 36); button.Margin = new Padding(0, 0, 8, 8);
                 button.Click += (_, __) => OpenExternal(app.Item2);
                 flow.Controls.Add(button);
