@@ -70,14 +70,7 @@ namespace SpareDesktopAgent
         private static Color NavigationSurface => Palette.CanvasStrong;
         private static Color NavigationHover => Blend(Palette.CanvasStrong, Palette.Accent, 0.1f);
 
-        // Mono's WinForms has no Control.DeviceDpi, so the scale is read once from the screen.
-        private static readonly float DpiScale = ReadDpiScale();
-        private static float ReadDpiScale()
-        {
-            try { using (Graphics screen = Graphics.FromHwnd(IntPtr.Zero)) return screen.DpiX / 96f; }
-            catch { return 1f; }
-        }
-        private static int Dp(int value) { return (int)Math.Round(value * DpiScale); }
+        private int Dp(int value) { return (int)Math.Round(value * WorkspaceDpi.Of(this) / 96.0); }
 
         [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size);
