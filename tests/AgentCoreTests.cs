@@ -181,6 +181,28 @@ namespace SpareDesktopAgent.Tests
             Assert.Equal("generation-complete", ((Dictionary<string, object>)events[1]["evidence"])["endReason"]);
         }
 
+        [Theory]
+        [InlineData("service-paused")]
+        [InlineData("surface-disabled")]
+        public void PausingTheServiceOrTheAppsSurfaceEndsARunningSession(string reason)
+        {
+            string tree = Path.Combine(home.Folder, "tree.json");
+            WriteTree(tree, true);
+            Environment.SetEnvironmentVariable("SPARE_UIA_TREE", tree);
+            var completed = new List<NativeAttentionCompletedEventArgs>();
+            core.AttentionCompleted += (sender, args) => completed.Add(args);
+            StartKimiWindow(home.Folder);
+            PollUntil(() => core.GetDashboardSnapshot().Active);
+
+            if (reason == "service-paused") core.SetEnabled(false);
+            else core.SetSurfaceEnabled("kimi-desktop", false);
+            PollUntil(() => completed.Count == 1);
+            Assert.Equal(reason, completed[0].CloseReason);
+            Assert.Equal("识别已暂停", core.GetDetectionStatus("kimi-desktop"));
+            for (int i = 0; i < 10; i++) { core.Poll(); Thread.Sleep(50); }
+            Assert.False(core.GetDashboardSnapshot().Active);
+        }
+
         [Fact]
         public void DiagnoseAiWritesItsReportAndExits()
         {
