@@ -89,6 +89,18 @@ namespace SpareDesktopAgent.Tests
             File.WriteAllText(path, "{\"kimi\":{\"children\":[" + nodes + "]}}");
         }
 
+        /// <summary>A generating Kimi window the core has started a session for; its completions are collected.</summary>
+        private List<NativeAttentionCompletedEventArgs> StartGeneratingSession(string tree)
+        {
+            WriteTree(tree, true);
+            Environment.SetEnvironmentVariable("SPARE_UIA_TREE", tree);
+            var completed = new List<NativeAttentionCompletedEventArgs>();
+            core.AttentionCompleted += (sender, args) => completed.Add(args);
+            StartKimiWindow(home.Folder);
+            PollUntil(() => core.GetDashboardSnapshot().Active);
+            return completed;
+        }
+
         [Fact]
         public void LocalApiReportsConfiguresAndRecordsTestEvents()
         {
@@ -162,13 +174,7 @@ namespace SpareDesktopAgent.Tests
         public void DesktopGenerationStartsAShowingSessionAndEndsWhenTheAppIsDone()
         {
             string tree = Path.Combine(home.Folder, "tree.json");
-            WriteTree(tree, true);
-            Environment.SetEnvironmentVariable("SPARE_UIA_TREE", tree);
-            var completed = new List<NativeAttentionCompletedEventArgs>();
-            core.AttentionCompleted += (sender, args) => completed.Add(args);
-            StartKimiWindow(home.Folder);
-
-            PollUntil(() => core.GetDashboardSnapshot().Active);
+            List<NativeAttentionCompletedEventArgs> completed = StartGeneratingSession(tree);
             Assert.Equal("kimi-desktop", Call(17323, "/health")["platformId"]);
             Thread.Sleep(700);
             WriteTree(tree, false);
@@ -186,13 +192,7 @@ namespace SpareDesktopAgent.Tests
         [InlineData("surface-disabled")]
         public void PausingTheServiceOrTheAppsSurfaceEndsARunningSession(string reason)
         {
-            string tree = Path.Combine(home.Folder, "tree.json");
-            WriteTree(tree, true);
-            Environment.SetEnvironmentVariable("SPARE_UIA_TREE", tree);
-            var completed = new List<NativeAttentionCompletedEventArgs>();
-            core.AttentionCompleted += (sender, args) => completed.Add(args);
-            StartKimiWindow(home.Folder);
-            PollUntil(() => core.GetDashboardSnapshot().Active);
+            List<NativeAttentionCompletedEventArgs> completed = StartGeneratingSession(Path.Combine(home.Folder, "tree.json"));
 
             if (reason == "service-paused") core.SetEnabled(false);
             else core.SetSurfaceEnabled("kimi-desktop", false);
