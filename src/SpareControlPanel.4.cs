@@ -802,7 +802,7 @@ namespace SpareDesktopAgent
                 // passed in.
                 if (string.Equals(action, "claude-code", StringComparison.OrdinalIgnoreCase))
                 {
-                    AIInstallationManager.Install(this, name, "https://agent-downloads.example/downloads/claude-code-install.ps1", () =>
+                    AIInstallationManager.Install(this, name, "https://app-downloads.example/downloads/claude-code-install.ps1", () =>
                     {
                         // The completion callback marks the button as installed. The resulting
                         // TextChanged event then lays out the row again at the new button width.

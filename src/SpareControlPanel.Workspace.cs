@@ -373,12 +373,12 @@ namespace SpareDesktopAgent
             PageLayout page = NewPage("installer", "AI 应用", "安装常用的 AI 桌面应用；已安装的应用会出现在左侧列表。");
             var apps = new[]
             {
-                Tuple.Create("Codex", "OpenAI 的桌面编程助手", "https://app-downloads.example/downloads/codex", "Codex"),
-                Tuple.Create("Claude", "Anthropic 的桌面客户端", "https://app-downloads.example/downloads/claude", "Claude"),
+                Tuple.Create("Codex", "OpenAI 的桌面编程助手", "https://app-downloads.example/downloads/codex/CodexSetup.exe", "Codex"),
+                Tuple.Create("Claude", "Anthropic 的桌面客户端", "https://app-downloads.example/downloads/claude/ClaudeSetup.msi", "Claude"),
                 Tuple.Create("Claude Code", "在终端中使用的 Claude 编程助手", "claude-code", "claude.exe"),
-                Tuple.Create("豆包", "字节跳动的 AI 助手", "https://app-downloads.example/downloads/doubao", "Doubao"),
-                Tuple.Create("Kimi", "月之暗面的 AI 助手", "https://app-downloads.example/downloads/kimi", "Kimi"),
-                Tuple.Create("通义千问", "阿里巴巴的 AI 助手", "https://app-downloads.example/downloads/qwen", "QwenWork"),
+                Tuple.Create("豆包", "字节跳动的 AI 助手", "https://app-downloads.example/downloads/doubao/DoubaoSetup.exe", "Doubao"),
+                Tuple.Create("Kimi", "月之暗面的 AI 助手", "https://app-downloads.example/downloads/kimi/KimiSetup.exe", "Kimi"),
+                Tuple.Create("通义千问", "阿里巴巴的 AI 助手", "https://app-downloads.example/downloads/qwen/QwenSetup.exe", "QwenWork"),
                 Tuple.Create("DeepSeek", "网页版，通过 Chrome / Edge 扩展接入", "https://chat.deepseek.com/", "")
             };
             foreach (var app in apps)
