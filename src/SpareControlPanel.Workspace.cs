@@ -594,7 +594,7 @@ namespace SpareDesktopAgent
 
         private void OpenExternal(string target)
         {
-            try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
+            try { DesktopShell.Open(target); }
             catch { MessageBox.Show(this, Localizer.T("无法打开链接。"), "Spare", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
 

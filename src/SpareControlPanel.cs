@@ -792,12 +792,9 @@ namespace SpareDesktopAgent
         {
             try
             {
-                // UseShellExecute lets the shell open the URL in the default browser. Any failure
-                // ends in the warning box.
-                Process.Start(new ProcessStartInfo(Localizer.PublicUrl(page))
-                {
-                    UseShellExecute = true
-                });
+                // The desktop's opener shows the URL in the default browser. Any failure ends in
+                // the warning box.
+                DesktopShell.Open(Localizer.PublicUrl(page));
             }
             catch
             {

@@ -245,7 +245,7 @@ namespace SpareDesktopAgent
                 {
                     throw new InvalidOperationException("登录服务没有返回有效的设备授权流程。");
                 }
-                Process.Start(new ProcessStartInfo(WebBase + "/login/user?next=" + Uri.EscapeDataString(authorizationUrl)) { UseShellExecute = true });
+                DesktopShell.Open(WebBase + "/login/user?next=" + Uri.EscapeDataString(authorizationUrl));
                 lock (gate) status = "请在浏览器中确认当前账户";
                 DateTime started2 = DateTime.UtcNow;
                 DateTime expiresAt = started2.AddMinutes(10);

@@ -281,8 +281,8 @@ namespace SpareDesktopAgent
         private void Act()
         {
             onAction?.Invoke();
-            try { Process.Start(new ProcessStartInfo(creative.Url) { UseShellExecute = true }); }
-            catch (Win32Exception) { } // no program opens links here; the click is still counted
+            try { DesktopShell.Open(creative.Url); }
+            catch (Win32Exception) { } // no opener on this machine; the click is still counted
         }
 
         /// <summary>Sets every text from the creative's source strings and the fonts for the display language.</summary>
