@@ -1,41 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using Xunit;
 
 namespace SpareDesktopAgent.Tests
 {
     /// <summary>
-    /// The device link through SpareTelemetryClient. Only its start can run here: Mono 6.8's shell
-    /// execute finds xdg-open but never starts it, so opening the login page throws "Cannot find
-    /// the specified file" and LinkAsync stops before the approval. The heartbeat, the refused
-    /// token, re-authorization and Disconnect all need the credentials only a finished link saves.
+    /// The device link as the panel starts it through AgentCore, against the stand-in. The test
+    /// plays the browser: an xdg-open of its own, first on PATH, records the login page's URL, and
+    /// the test signs in and approves on that page. A later heartbeat is reached as a restart
+    /// reaches it: a new core reads the saved link and syncs at once.
     /// </summary>
     [Collection(ServiceFixture.Collection)]
-    public sealed class TelemetryClientTests
+    public sealed class TelemetryClientTests : IDisposable
     {
+        private const string Password = "correct-horse";
         private readonly ServiceFixture service;
+        private readonly TemporaryDataHome home = new TemporaryDataHome();
+        private readonly string previousPath = Environment.GetEnvironmentVariable("PATH");
+        private readonly string opened;
+        private AgentCore core;
 
-        public TelemetryClientTests(ServiceFixture service) { this.service = service; }
+        public TelemetryClientTests(ServiceFixture service)
+        {
+            this.service = service;
+            string bin = Path.Combine(home.Folder, "bin");
+            Directory.CreateDirectory(bin);
+            opened = Path.Combine(home.Folder, "opened.txt");
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> \"" + opened + "\"\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(bin, "xdg-open") + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + previousPath);
+            core = new AgentCore();
+        }
 
-        private int PendingLinks() =>
-            Regex.Matches(service.Send("GET", "/__admin/links").Body, "\"label\":\"Spare for Windows\",\"status\":\"pending\"").Count;
+        public void Dispose()
+        {
+            core.Dispose();
+            Environment.SetEnvironmentVariable("PATH", previousPath);
+            home.Dispose();
+        }
+
+        private string CredentialFile => Path.Combine(home.Folder, "Spare", "desktop-agent", "device-auth.dat");
+
+        private void PollUntil(Func<bool> done)
+        {
+            DateTime deadline = DateTime.UtcNow.AddSeconds(20);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "timed out: " + core.GetAccountStatus());
+                core.Poll();
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+        }
+
+        private void Restart()
+        {
+            core.Dispose();
+            core = new AgentCore();
+        }
+
+        private static void RecordIdleView()
+        {
+            using (var client = new WebClient())
+                client.DownloadString("http://127.0.0.1:17323/test?state=idle&durationMs=5000&visibleMs=2000");
+        }
+
+        private Dictionary<string, object> Device(string id)
+        {
+            var devices = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(service.Send("GET", "/__admin/devices").Body);
+            return devices.Single(device => (string)device["id"] == id);
+        }
+
+        private static int Uploaded(Dictionary<string, object> device) => ((System.Collections.IEnumerable)device["attention"]).Cast<object>().Count();
+
+        /// <summary>A user with an e-mail account links this core's device in the browser; gives the device's id.</summary>
+        private async Task<string> LinkInTheBrowser()
+        {
+            string email = "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@mail.test";
+            using (var account = new NativeAccountService())
+            {
+                await account.AuthenticateAsync(email, Password, NativeAccountIntent.Register, Password, true);
+                Assert.True(SpinWait.SpinUntil(() => service.Log.Contains("mail to=" + email + " "), 10000));
+                await account.VerifyAsync(service.MailedCode(email));
+                Assert.Null(account.State.Error);
+            }
+            core.BeginAccountLink();
+            PollUntil(() => File.Exists(opened));
+            string url = File.ReadAllLines(opened).Last();
+            Assert.StartsWith(service.BaseUrl + "/login/user?next=", url);
+            var page = service.Send("GET", url.Substring(service.BaseUrl.Length));
+            string next = Regex.Match(page.Body, "name=\"next\" value=\"([^\"]+)\"").Groups[1].Value;
+            var approved = service.Send("POST", "/login/user", "next=" + Uri.EscapeDataString(next) + "&email=" + Uri.EscapeDataString(email)
+                + "&password=" + Password, "application/x-www-form-urlencoded");
+            Assert.Equal(200, approved.Status);
+            PollUntil(() => core.IsAccountConnected());
+            var devices = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(service.Send("GET", "/__admin/devices").Body);
+            return (string)devices.Single(device => (string)device["email"] == email && (string)device["kind"] == "linked")["id"];
+        }
 
         [Fact]
-        public void AccountLinkStartsAtTheServiceWithTheDeviceKey()
+        public async Task LinkedInTheBrowserTheDeviceUploadsItsIdleViewsAndStatusUntilDisconnected()
         {
-            using (new TemporaryDataHome())
-            using (SpareTelemetryClient client = new SpareTelemetryClient())
-            {
-                int pending = PendingLinks();
-                client.BeginAccountLink();
-                // Where a browser opens, the client waits for the approval; here it fails at once.
-                Assert.True(SpinWait.SpinUntil(() => !client.IsConnecting || client.Status == "请在浏览器中确认当前账户", 10000));
-                // The stand-in refuses a malformed public key, so a pending link means the
-                // hand-built RSA key was taken and the start reply was read as a valid flow.
-                Assert.Equal(pending + 1, PendingLinks());
-                Assert.NotEqual("登录服务没有返回有效的设备授权流程。", client.LastError);
-                Assert.False(client.IsConnected);
-            }
+            RecordIdleView();
+            using (var client = new WebClient()) client.DownloadString("http://127.0.0.1:17323/test?state=waiting");
+            string device = await LinkInTheBrowser();
+            Assert.True(File.Exists(CredentialFile));
+            PollUntil(() => Device(device)["status"] != null);
+            Dictionary<string, object> linked = Device(device);
+            // Only the idle view is attention; the waiting event moves the watermark without an upload.
+            Assert.Equal(1, Uploaded(linked));
+            Assert.Equal(true, ((Dictionary<string, object>)linked["consent"])["base"]);
+            Assert.Equal("0.7.0", ((Dictionary<string, object>)linked["status"])["appVersion"]);
+
+            core.DisconnectAccount();
+            Assert.False(core.IsAccountConnected());
+            Assert.False(File.Exists(CredentialFile));
+            Restart();
+            Assert.False(core.IsAccountConnected());
+        }
+
+        [Fact]
+        public async Task ARefusedTokenClearsTheLinkAndAReauthorizationIsSignedWithTheStoredKey()
+        {
+            string device = await LinkInTheBrowser();
+            PollUntil(() => Device(device)["status"] != null);
+
+            // 409: the next heartbeat re-authorizes with the device key saved at the link.
+            service.Send("POST", "/__admin/reauthorize?device=" + device, "");
+            Restart();
+            PollUntil(() => core.GetAccountStatus() == "已连接 · 已恢复上报权限");
+            Assert.Equal(false, Device(device)["reauthorize"]);
+            // Re-authorized, it reports again after the next restart.
+            RecordIdleView();
+            Restart();
+            PollUntil(() => Uploaded(Device(device)) == 1);
+
+            // 401: the service no longer takes the token; the link and its file are cleared.
+            service.Send("POST", "/__admin/revoke?device=" + device, "");
+            Restart();
+            PollUntil(() => !core.IsAccountConnected());
+            Assert.Equal("连接失效，请重新登录 · Spare 账户已移除后续上报权限。", core.GetAccountStatus());
+            Assert.False(File.Exists(CredentialFile));
         }
     }
 }
