@@ -131,7 +131,8 @@ namespace SpareDesktopAgent
                 core.SetAdSource(Sources[adSourcePicker.SelectedIndex]);
                 SetExperienceHint("广告源已保存，下一次等待会话生效。");
             };
-            refreshTimer.Tick += delegate { if (Visible) RefreshAll(); };
+            // A pending picker save is not undone by a refresh from the value still stored.
+            refreshTimer.Tick += delegate { if (Visible && !frequencySaveDebounce.Enabled && !adSourceSaveDebounce.Enabled) RefreshAll(); };
             if (account != null) account.StateChanged += HandleAccountStateChanged;
             if (core != null)
             {
