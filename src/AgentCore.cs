@@ -615,6 +615,7 @@ namespace SpareDesktopAgent
                 result.PausedOnBattery = settings.Enabled && !MonitoringEnabled;
                 result.Active = session != null;
                 result.ActivePlatform = session == null ? "" : session.PlatformLabel;
+                result.ActivePlatformId = session == null ? "" : session.PlatformId;
                 result.ActiveVisibleMilliseconds = session != null && session.Overlay != null ? session.Overlay.VisibleMilliseconds : 0;
                 result.SnapshotPlatform = lastSnapshot == null ? "" : lastSnapshot.PlatformLabel;
                 result.SnapshotScore = lastSnapshot != null ? lastSnapshot.Score : 0;

@@ -10,6 +10,7 @@ namespace SpareDesktopAgent
         public bool PausedOnBattery;
         public bool Active;
         public string ActivePlatform;
+        public string ActivePlatformId;
         public string SnapshotPlatform;
         public int SnapshotScore;
         public int ActiveVisibleMilliseconds;

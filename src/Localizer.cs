@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows.Forms;
@@ -47,8 +48,8 @@ namespace SpareDesktopAgent
             // relabelled by their owner.
             if (!(control is TextBox) && !(control is ListControl) && !string.IsNullOrEmpty(control.Text))
             {
-                string source = sources.GetValue(control, item => SourceOf(item.Text));
-                control.Text = T(source);
+                string source = sources.GetValue(control, item => EachPart(item.Text, SourceOf));
+                control.Text = EachPart(source, T);
             }
             TextBox input = control as TextBox;
             string cue;
@@ -72,6 +73,20 @@ namespace SpareDesktopAgent
         internal static string PublicUrl(string page)
         {
             return "https://product.example/" + Uri.EscapeDataString(page ?? "") + "?lang=" + Uri.EscapeDataString(Language);
+        }
+
+        /// <summary>
+        /// A text composed of translated parts (lines, or parts joined by " · " or " — ") is mapped
+        /// part by part when the tables do not hold it whole.
+        /// </summary>
+        private static string EachPart(string text, Func<string, string> map)
+        {
+            string whole = map(text);
+            if (whole != text) return whole;
+            foreach (string separator in new[] { Environment.NewLine, " · ", " — " })
+                if (text.Contains(separator))
+                    return string.Join(separator, text.Split(new[] { separator }, StringSplitOptions.None).Select(part => EachPart(part, map)));
+            return text;
         }
 
         private static string SourceOf(string shown)

@@ -302,8 +302,9 @@ namespace SpareDesktopAgent
                 Surface = item.Key, Product = item.Value,
                 Title = item.Key == "claude-code" ? "Claude Code" : SurfaceDefinitions.First(definition => definition.Id == item.Key).Name,
                 Status = core.IsSurfaceEnabled(item.Key) ? core.GetDetectionStatus(item.Key) : "识别已暂停"
-            }).Select(row => new { row.Surface, row.Product, row.Title, row.Status, Active = snapshot.Active && row.Title == snapshot.ActivePlatform }).ToList();
-            string key = string.Join("|", rows.Select(row => row.Surface + row.Status + row.Active));
+            }).Select(row => new { row.Surface, row.Product, row.Title, row.Status, Active = snapshot.Active && row.Surface == snapshot.ActivePlatformId }).ToList();
+            // The rows draw their texts in the language they were made in.
+            string key = Localizer.Language + "|" + string.Join("|", rows.Select(row => row.Surface + row.Status + row.Active));
             if (key == workspaceStatusKey) return;
             workspaceStatusKey = key;
             while (workspaceAppList.Controls.Count > 0) workspaceAppList.Controls[0].Dispose();
