@@ -22,6 +22,7 @@ namespace SpareDesktopAgent.Tests
             var literal = new Regex("\"((?:[^\"\\\\\\n]|\\\\.)*)\"");
             var chinese = new Regex("[\\u3000-\\u303f\\u3400-\\u9fff\\uff00-\\uffef]");
             var missing = new List<string>();
+            string found = Localizer.Language;
             try
             {
                 foreach (string language in new[] { "en", "fr" })
@@ -44,7 +45,7 @@ namespace SpareDesktopAgent.Tests
             }
             finally
             {
-                Localizer.SetLanguage("zh-Hans");
+                Localizer.SetLanguage(found);
             }
             Assert.Empty(missing);
         }

@@ -10,7 +10,7 @@ namespace SpareDesktopAgent.Tests
     {
         private static readonly Regex Chinese = new Regex("[\\u3400-\\u9fff\\uff00-\\uffef]");
 
-        private static void Collect(Control control, string page, List<string> left)
+        internal static void Collect(Control control, string page, List<string> left)
         {
             var texts = new List<string> { control.Text };
             if (control is ComboBox picker) foreach (object item in picker.Items) texts.Add(item.ToString());
@@ -29,6 +29,7 @@ namespace SpareDesktopAgent.Tests
             string[] pages = { "overview", "installer", "integrations", "experience", "earnings", "activity",
                 "account", "settings", "settings-advanced", "diagnostics", "setup", "store", "account-link" };
             var left = new List<string>();
+            string found = Localizer.Language;
             Localizer.SetLanguage(language);
             try
             {
@@ -45,7 +46,7 @@ namespace SpareDesktopAgent.Tests
             }
             finally
             {
-                Localizer.SetLanguage("zh-Hans");
+                Localizer.SetLanguage(found);
             }
             Assert.Empty(left);
         }

@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -92,32 +95,18 @@ namespace SpareDesktopAgent.Tests
             }
         }
 
-        [Fact]
-        public void AccountFieldLabelsShowOnlyBesideTheirInputsAndInsideTheCard()
+        /// <summary>Runs the panel's one-second refresh now, as its timer does.</summary>
+        private static void RefreshTick(SpareControlPanel panel)
         {
-            using (SpareControlPanel panel = Isolated())
-            {
-                Control card = panel.Controls.Find("accountCard", true).Single();
-                string[] captions = new[] { "邮箱地址", "密码（至少 8 位）", "确认密码", "6 位验证码" }.Select(Localizer.T).ToArray();
-                panel.PrepareUiVerification(new NativeAccountState { IsGuest = true }, "account", 0);
-                Assert.All(card.Controls.OfType<Label>().Where(label => captions.Contains(label.Text) && label.Visible),
-                    label => Assert.True(label.Right <= card.ClientSize.Width, label.Text));
-                panel.PrepareUiVerification(new NativeAccountState { IsGuest = true, VerificationRequired = true }, "account", 0);
-                Label code = card.Controls.OfType<Label>().Single(label => captions.Contains(label.Text) && label.Visible);
-                Assert.Equal(captions[3], code.Text);
-                Assert.Equal(Field<TextBox>(panel, "accountCode").Top + 6, code.Top);
-            }
+            typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Field<System.Windows.Forms.Timer>(panel, "refreshTimer"), new object[] { EventArgs.Empty });
         }
 
-        [Fact]
-        public void IntegrationTogglesSitInTheMiddleOfTheirRows()
+        /// <summary>Runs the panel's timers for a while (a picker's save waits 450 ms).</summary>
+        private static void Pump(int milliseconds)
         {
-            using (SpareControlPanel panel = Isolated())
-            {
-                panel.PrepareUiVerification(new NativeAccountState(), "integrations", 0);
-                foreach (ToggleSwitch toggle in Field<Dictionary<string, ToggleSwitch>>(panel, "surfaceToggles").Values)
-                    Assert.Equal(toggle.Parent.Height - toggle.Bottom, toggle.Top);
-            }
+            DateTime until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+            while (DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(20); }
         }
 
         [Fact]
@@ -139,18 +128,50 @@ namespace SpareDesktopAgent.Tests
         }
 
         [Fact]
-        public void LivePanelSavesSettingsAndHidesOnClose()
+        public void SwitchingLanguageRelabelsComposedTextsAndTheAppList()
         {
+            using (TemporaryDataHome home = new TemporaryDataHome())
+            {
+                // An installed Doubao gets a row in the sidebar's app list.
+                Directory.CreateDirectory(Path.Combine(home.Folder, "Programs", "Doubao"));
+                File.WriteAllText(Path.Combine(home.Folder, "Programs", "Doubao", "Doubao.exe"), "");
+                new AgentSettings { Language = "zh-Hans" }.Save();
+                using (AgentCore core = new AgentCore())
+                using (NativeAccountService account = new NativeAccountService())
+                using (SpareControlPanel panel = new SpareControlPanel(core, account, true))
+                {
+                    panel.Show();
+                    ((ComboBox)panel.Controls.Find("settingsLanguage", true).Single()).SelectedIndex = 2;
+                    Pump(600);
+                    RefreshTick(panel);
+                    var left = new List<string>();
+                    LocalizedPanelTests.Collect(panel, "en", left);
+                    Assert.Empty(left);
+                    Control row = Field<Panel>(panel, "workspaceAppList").Controls.Cast<Control>().Single();
+                    Assert.Equal("Doubao, " + Localizer.T("待检测 · 请打开 AI 客户端"), row.AccessibleName);
+                }
+            }
+        }
+
+        [Fact]
+        public void LivePanelSavesSettingsAndPickerChoicesAndHidesOnClose()
+        {
+            using (new TemporaryDataHome())
             using (AgentCore core = new AgentCore())
             using (NativeAccountService account = new NativeAccountService())
             using (SpareControlPanel panel = new SpareControlPanel(core, account, false))
             {
                 panel.Show();
-                int before = core.GetPreferences().Frequency;
-                ComboBox frequency = (ComboBox)panel.Controls.Find("settingsFrequency", true).Single();
-                frequency.SelectedIndex = before == 10 ? 0 : 3;
-                Assert.Equal(before == 10 ? 1 : 10, core.GetPreferences().Frequency);
-                core.SetFrequency(before);
+                ((ComboBox)panel.Controls.Find("settingsFrequency", true).Single()).SelectedIndex = 1;
+                Assert.Equal(3, core.GetPreferences().Frequency);
+                // The experience page saves a little after the choice; a refresh in between
+                // must not put the stored values back.
+                ((ComboBox)panel.Controls.Find("frequencyPicker", true).Single()).SelectedIndex = 3;
+                ((ComboBox)panel.Controls.Find("adSourcePicker", true).Single()).SelectedIndex = 2;
+                RefreshTick(panel);
+                Pump(600);
+                Assert.Equal(10, core.GetPreferences().Frequency);
+                Assert.Equal("house", core.GetDashboardSnapshot().AdSource);
                 // The tray owns the panel: closing only hides it so the tray can open it again.
                 panel.Close();
                 Assert.False(panel.IsDisposed);

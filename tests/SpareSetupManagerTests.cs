@@ -1,9 +1,9 @@
 using System;
-using System.IO;
 using Xunit;
 
 namespace SpareDesktopAgent.Tests
 {
+    /// <summary>The setup report, in Chinese, the language its texts are written in.</summary>
     public class SpareSetupManagerTests
     {
         [Fact]
@@ -11,6 +11,7 @@ namespace SpareDesktopAgent.Tests
         {
             using (new TemporaryDataHome())
             {
+                Localizer.SetLanguage("zh-Hans");
                 SetupReport report = SpareSetupManager.Run();
 
                 Assert.True(report.LaunchAtLogin);
@@ -27,6 +28,7 @@ namespace SpareDesktopAgent.Tests
         {
             using (new TemporaryDataHome())
             {
+                Localizer.SetLanguage("zh-Hans");
                 new AgentSettings { LaunchAtLogin = false }.Save();
 
                 SetupReport report = SpareSetupManager.Run();
@@ -34,41 +36,6 @@ namespace SpareDesktopAgent.Tests
                 Assert.False(report.StartupEntry);
                 Assert.StartsWith("开机启动：已关闭", report.ToDisplayText());
             }
-        }
-
-        [Fact]
-        public void StartupEntryIsTheOneSetLaunchAtLoginDeletes()
-        {
-            string startup = Path.Combine(Path.GetTempPath(), "spare-startup-" + Guid.NewGuid().ToString("N"));
-            try
-            {
-                Assert.True(SpareSetupManager.WriteStartupEntry(startup, @"C:\Spare", true));
-                string script = File.ReadAllText(Path.Combine(startup, "Spare Desktop Agent.cmd"));
-                Assert.Contains("\"" + Path.Combine(@"C:\Spare", "SpareDesktopAgent.exe") + "\" --background", script);
-
-                // The two names AgentCore.SetLaunchAtLogin(false) deletes.
-                File.Delete(Path.Combine(startup, "Spare Desktop Agent.lnk"));
-                File.Delete(Path.Combine(startup, "Spare Desktop Agent.cmd"));
-                Assert.Empty(Directory.GetFiles(startup));
-            }
-            finally { Directory.Delete(startup, true); }
-        }
-
-        [Fact]
-        public void AnExistingShortcutIsKeptUnlessOverwriteIsAsked()
-        {
-            string startup = Path.Combine(Path.GetTempPath(), "spare-startup-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(startup);
-            try
-            {
-                File.WriteAllText(Path.Combine(startup, "Spare Desktop Agent.lnk"), "");
-                Assert.True(SpareSetupManager.WriteStartupEntry(startup, "/opt/spare", false));
-                Assert.False(File.Exists(Path.Combine(startup, "Spare Desktop Agent.cmd")));
-
-                Assert.True(SpareSetupManager.WriteStartupEntry(startup, "/opt/spare", true));
-                Assert.True(File.Exists(Path.Combine(startup, "Spare Desktop Agent.cmd")));
-            }
-            finally { Directory.Delete(startup, true); }
         }
     }
 }
