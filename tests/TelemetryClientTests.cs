@@ -68,17 +68,18 @@ namespace SpareDesktopAgent.Tests
             core = new AgentCore();
         }
 
-        private static void RecordIdleView()
+        /// <summary>An event in the ledger through the local API's test endpoint.</summary>
+        private static void Record(string query)
         {
-            using (var client = new WebClient())
-                client.DownloadString("http://127.0.0.1:17323/test?state=idle&durationMs=5000&visibleMs=2000");
+            using (var client = new WebClient()) client.DownloadString("http://127.0.0.1:17323/test?" + query);
         }
 
-        private Dictionary<string, object> Device(string id)
-        {
-            var devices = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(service.Send("GET", "/__admin/devices").Body);
-            return devices.Single(device => (string)device["id"] == id);
-        }
+        private const string IdleView = "state=idle&durationMs=5000&visibleMs=2000";
+
+        private List<Dictionary<string, object>> Devices() =>
+            new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(service.Send("GET", "/__admin/devices").Body);
+
+        private Dictionary<string, object> Device(string id) => Devices().Single(device => (string)device["id"] == id);
 
         private static int Uploaded(Dictionary<string, object> device) => ((System.Collections.IEnumerable)device["attention"]).Cast<object>().Count();
 
@@ -103,15 +104,14 @@ namespace SpareDesktopAgent.Tests
                 + "&password=" + Password, "application/x-www-form-urlencoded");
             Assert.Equal(200, approved.Status);
             PollUntil(() => core.IsAccountConnected());
-            var devices = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(service.Send("GET", "/__admin/devices").Body);
-            return (string)devices.Single(device => (string)device["email"] == email && (string)device["kind"] == "linked")["id"];
+            return (string)Devices().Single(device => (string)device["email"] == email && (string)device["kind"] == "linked")["id"];
         }
 
         [Fact]
         public async Task LinkedInTheBrowserTheDeviceUploadsItsIdleViewsAndStatusUntilDisconnected()
         {
-            RecordIdleView();
-            using (var client = new WebClient()) client.DownloadString("http://127.0.0.1:17323/test?state=waiting");
+            Record(IdleView);
+            Record("state=waiting");
             string device = await LinkInTheBrowser();
             Assert.True(File.Exists(CredentialFile));
             PollUntil(() => Device(device)["status"] != null);
@@ -140,7 +140,7 @@ namespace SpareDesktopAgent.Tests
             PollUntil(() => core.GetAccountStatus() == "已连接 · 已恢复上报权限");
             Assert.Equal(false, Device(device)["reauthorize"]);
             // Re-authorized, it reports again after the next restart.
-            RecordIdleView();
+            Record(IdleView);
             Restart();
             PollUntil(() => Uploaded(Device(device)) == 1);
 
