@@ -102,11 +102,16 @@ namespace SpareDesktopAgent.Tests
                 .Invoke(Field<System.Windows.Forms.Timer>(panel, "refreshTimer"), new object[] { EventArgs.Empty });
         }
 
-        /// <summary>Runs the panel's timers for a while (a picker's save waits 450 ms).</summary>
-        private static void Pump(int milliseconds)
+        /// <summary>Runs the panel's timers until the pickers' pending saves (450 ms after a choice) have run.</summary>
+        private static void PumpUntilSaved(SpareControlPanel panel)
         {
-            DateTime until = DateTime.UtcNow.AddMilliseconds(milliseconds);
-            while (DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(20); }
+            DateTime deadline = DateTime.UtcNow.AddSeconds(5);
+            while (Field<System.Windows.Forms.Timer>(panel, "frequencySaveDebounce").Enabled || Field<System.Windows.Forms.Timer>(panel, "adSourceSaveDebounce").Enabled)
+            {
+                Assert.True(DateTime.UtcNow < deadline, "timed out");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
         }
 
         [Fact]
@@ -142,7 +147,7 @@ namespace SpareDesktopAgent.Tests
                 {
                     panel.Show();
                     ((ComboBox)panel.Controls.Find("settingsLanguage", true).Single()).SelectedIndex = 2;
-                    Pump(600);
+                    PumpUntilSaved(panel);
                     RefreshTick(panel);
                     var left = new List<string>();
                     LocalizedPanelTests.Collect(panel, "en", left);
@@ -169,7 +174,7 @@ namespace SpareDesktopAgent.Tests
                 ((ComboBox)panel.Controls.Find("frequencyPicker", true).Single()).SelectedIndex = 3;
                 ((ComboBox)panel.Controls.Find("adSourcePicker", true).Single()).SelectedIndex = 2;
                 RefreshTick(panel);
-                Pump(600);
+                PumpUntilSaved(panel);
                 Assert.Equal(10, core.GetPreferences().Frequency);
                 Assert.Equal("house", core.GetDashboardSnapshot().AdSource);
                 // The tray owns the panel: closing only hides it so the tray can open it again.
