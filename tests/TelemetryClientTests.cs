@@ -147,9 +147,9 @@ namespace SpareDesktopAgent.Tests
             // 401: the service no longer takes the token; the link and its file are cleared.
             service.Send("POST", "/__admin/revoke?device=" + device, "");
             Restart();
-            PollUntil(() => !core.IsAccountConnected());
+            // The link is dropped from memory first, then its file.
+            PollUntil(() => !core.IsAccountConnected() && !File.Exists(CredentialFile));
             Assert.Equal("连接失效，请重新登录 · Spare 账户已移除后续上报权限。", core.GetAccountStatus());
-            Assert.False(File.Exists(CredentialFile));
         }
     }
 }
