@@ -53,7 +53,7 @@ namespace SpareDesktopAgent
                 this.source = source;
                 this.completed = completed;
                 var palette = SpareForgeTokens.SystemPalette;
-                Text = "Spare · " + productName;
+                Text = "Spare · " + Localizer.T(productName);
                 StartPosition = FormStartPosition.CenterParent;
                 FormBorderStyle = FormBorderStyle.FixedDialog;
                 ControlBox = false;
@@ -66,7 +66,7 @@ namespace SpareDesktopAgent
                 Controls.Add(mark);
 
                 var title = new Label {
-                    Text = string.Format(Localizer.T("正在安装 {0}"), productName),
+                    Text = string.Format(Localizer.T("正在安装 {0}"), Localizer.T(productName)),
                     Font = new Font("Segoe UI", 17, FontStyle.Bold),
                     ForeColor = palette.Text, BackColor = Color.Transparent,
                     Bounds = new Rectangle(108, 34, 370, 34)
@@ -149,7 +149,7 @@ namespace SpareDesktopAgent
                 catch (OperationCanceledException) { }
                 catch (Exception exception)
                 {
-                    status.Text = Localizer.T("安装未完成") + " · " + exception.Message;
+                    status.Text = Localizer.T("安装未完成") + " · " + Localizer.T(exception.Message);
                     status.ForeColor = SpareForgeTokens.SystemPalette.Danger;
                     progress.Style = ProgressBarStyle.Continuous;
                     cancel.Enabled = true;

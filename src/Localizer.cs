@@ -34,6 +34,11 @@ namespace SpareDesktopAgent
 
         internal static string T(string text)
         {
+            return text == null ? null : EachPart(text, Lookup);
+        }
+
+        private static string Lookup(string text)
+        {
             Dictionary<string, string> table;
             string translated;
             if (text != null && tables.TryGetValue(Language, out table) && table.TryGetValue(text, out translated)) return translated;
@@ -49,7 +54,7 @@ namespace SpareDesktopAgent
             if (!(control is TextBox) && !(control is ListControl) && !string.IsNullOrEmpty(control.Text))
             {
                 string source = sources.GetValue(control, item => EachPart(item.Text, SourceOf));
-                control.Text = EachPart(source, T);
+                control.Text = T(source);
             }
             TextBox input = control as TextBox;
             string cue;

@@ -754,9 +754,9 @@ namespace SpareDesktopAgent
             accountDisconnectButton = FlatCommand("断开账户", SpareMorphIconKind.Connect, Palette.Surface, MainText);
             accountDisconnectButton.Click += delegate
             {
-                // The diagnostics page refreshes right after sign-out rather than waiting for the
-                // next timed update.
-                account?.SignOutToGuest();
+                // Ends the device link, as the account-link page's "clear access" does; the
+                // diagnostics page refreshes at once rather than waiting for the next timed update.
+                core?.DisconnectAccount();
                 RefreshLifecycleStatus("diagnostics");
             };
             Button terms = FlatCommand("用户协议", SpareMorphIconKind.Browser, Palette.Surface, MainText);

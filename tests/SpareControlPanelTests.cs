@@ -22,7 +22,7 @@ namespace SpareDesktopAgent.Tests
             return panel;
         }
 
-        private static T Field<T>(SpareControlPanel panel, string name)
+        internal static T Field<T>(SpareControlPanel panel, string name)
         {
             return (T)typeof(SpareControlPanel).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);
         }

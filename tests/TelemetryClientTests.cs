@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -121,7 +122,19 @@ namespace SpareDesktopAgent.Tests
             Assert.Equal(true, ((Dictionary<string, object>)linked["consent"])["base"]);
             Assert.Equal("0.7.0", ((Dictionary<string, object>)linked["status"])["appVersion"]);
 
-            core.DisconnectAccount();
+            // The diagnostics page offers "Disconnect account" while linked; it ends the link and
+            // keeps the e-mail account.
+            using (var account = new NativeAccountService())
+            using (var panel = new SpareControlPanel(core, account, true))
+            {
+                panel.Show();
+                typeof(SpareControlPanel).GetMethod("ShowPage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(panel, new object[] { "diagnostics" });
+                Button disconnect = SpareControlPanelTests.Field<Button>(panel, "accountDisconnectButton");
+                Assert.True(disconnect.Visible);
+                disconnect.PerformClick();
+                Assert.False(disconnect.Visible);
+                Assert.False(account.State.IsGuest);
+            }
             Assert.False(core.IsAccountConnected());
             Assert.False(File.Exists(CredentialFile));
             Restart();
@@ -150,6 +163,8 @@ namespace SpareDesktopAgent.Tests
             // The link is dropped from memory first, then its file.
             PollUntil(() => !core.IsAccountConnected() && !File.Exists(CredentialFile));
             Assert.Equal("连接失效，请重新登录 · Spare 账户已移除后续上报权限。", core.GetAccountStatus());
+            Localizer.SetLanguage("en");
+            Assert.Equal("Connection expired; sign in again · The Spare account withdrew permission to report.", Localizer.T(core.GetAccountStatus()));
         }
     }
 }
