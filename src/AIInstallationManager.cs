@@ -6,6 +6,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
@@ -125,19 +126,21 @@ namespace SpareDesktopAgent
                         value => HandleProgress(value));
 
                     status.Text = Localizer.T("正在验证安装文件…");
-                    if (string.Equals(extension, ".exe", StringComparison.OrdinalIgnoreCase))
-                        VerifyPublisherSignature(downloadedPath);
+                    // Installers and scripts alike run only with a valid publisher signature.
+                    VerifyPublisherSignature(downloadedPath);
                     if (string.Equals(extension, ".ps1", StringComparison.OrdinalIgnoreCase))
                         VerifyScript(downloadedPath);
 
                     status.Text = Localizer.T("安装程序已启动，完成后 Spare 会自动识别。 ");
                     progress.Style = ProgressBarStyle.Marquee;
                     cancel.Enabled = false;
-                    var process = LaunchInstaller(downloadedPath, extension);
-                    await System.Threading.Tasks.Task.Run(() => process.WaitForExit());
-                    if (process.ExitCode != 0)
-                        throw new InvalidOperationException(string.Format(
-                            Localizer.T("安装程序返回错误代码 {0}。"), process.ExitCode));
+                    using (var process = LaunchInstaller(downloadedPath, extension))
+                    {
+                        await System.Threading.Tasks.Task.Run(() => process.WaitForExit());
+                        if (process.ExitCode != 0)
+                            throw new InvalidOperationException(string.Format(
+                                Localizer.T("安装程序返回错误代码 {0}。"), process.ExitCode));
+                    }
                     status.Text = Localizer.T("安装完成");
                     progress.Style = ProgressBarStyle.Continuous;
                     progress.Value = 100;
@@ -337,6 +340,23 @@ namespace SpareDesktopAgent
                 X509Certificate certificate;
                 try { certificate = X509Certificate.CreateFromSignedFile(path); }
                 catch { throw new InvalidOperationException(Localizer.T("安装文件没有有效的发布者签名。")); }
+                // The certificate alone does not show that the file is unchanged since signing;
+                // WinVerifyTrust checks the signature against the file's contents.
+                var file = new WinTrustFileInfo { Size = Marshal.SizeOf(typeof(WinTrustFileInfo)), FilePath = path };
+                var fileInfo = Marshal.AllocHGlobal(file.Size);
+                try
+                {
+                    Marshal.StructureToPtr(file, fileInfo, false);
+                    var data = new WinTrustData { Size = Marshal.SizeOf(typeof(WinTrustData)), UiChoice = 2, UnionChoice = 1, FileInfo = fileInfo };
+                    var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+                    if (WinVerifyTrust(IntPtr.Zero, ref action, ref data) != 0)
+                        throw new InvalidOperationException(Localizer.T("无法验证安装文件的发布者签名。"));
+                }
+                finally
+                {
+                    Marshal.DestroyStructure(fileInfo, typeof(WinTrustFileInfo));
+                    Marshal.FreeHGlobal(fileInfo);
+                }
                 using (var certificate2 = new X509Certificate2(certificate))
                 using (var chain = new X509Chain())
                 {
@@ -345,6 +365,31 @@ namespace SpareDesktopAgent
                     if (!chain.Build(certificate2))
                         throw new InvalidOperationException(Localizer.T("无法验证安装文件的发布者签名。"));
                 }
+            }
+
+            [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+            static extern int WinVerifyTrust(IntPtr window, ref Guid action, ref WinTrustData data);
+
+            [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+            struct WinTrustFileInfo
+            {
+                public int Size;
+                public string FilePath;
+                public IntPtr File, KnownSubject;
+            }
+
+            // WINTRUST_DATA with no UI (UiChoice 2) over one file (UnionChoice 1).
+            [StructLayout(LayoutKind.Sequential)]
+            struct WinTrustData
+            {
+                public int Size;
+                public IntPtr PolicyCallbackData, SipClientData;
+                public int UiChoice, RevocationChecks, UnionChoice;
+                public IntPtr FileInfo;
+                public int StateAction;
+                public IntPtr StateData, UrlReference;
+                public int ProviderFlags, UiContext;
+                public IntPtr SignatureSettings;
             }
 
             static void VerifyScript(string path)
