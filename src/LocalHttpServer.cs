@@ -52,6 +52,8 @@ namespace SpareDesktopAgent
                 catch
                 {
                     if (stopped) break;
+                    // A request that failed before its reply was written is not left open.
+                    try { context?.Response.Abort(); } catch { }
                 }
             }
         }
@@ -59,8 +61,14 @@ namespace SpareDesktopAgent
         private void Handle(HttpListenerContext context)
         {
             HttpListenerResponse response = context.Response;
-            response.Headers["Access-Control-Allow-Origin"] = "*";
-            response.Headers["Access-Control-Allow-Private-Network"] = "true";
+            // Only the browser extension (Chrome and Edge give it a chrome-extension:// origin) may
+            // read the replies from a browser; web pages get no CORS grant.
+            string origin = context.Request.Headers["Origin"];
+            if (origin != null && origin.StartsWith("chrome-extension://", StringComparison.OrdinalIgnoreCase))
+            {
+                response.Headers["Access-Control-Allow-Origin"] = origin;
+                response.Headers["Access-Control-Allow-Private-Network"] = "true";
+            }
             response.Headers["Access-Control-Allow-Headers"] = "Content-Type";
 
             if (context.Request.HttpMethod == "OPTIONS")

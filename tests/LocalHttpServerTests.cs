@@ -36,19 +36,30 @@ namespace SpareDesktopAgent.Tests
                 using (var client = new HttpClient())
                 {
                     string origin = "http://127.0.0.1:" + port;
-                    HttpResponseMessage ok = await client.PostAsync(origin + "/echo?name=a+b%21&flag", new StringContent("{\"x\":1}", Encoding.UTF8, "application/json"));
+                    // The browser extension may read the reply.
+                    HttpResponseMessage ok = await client.SendAsync(new HttpRequestMessage(HttpMethod.Post, origin + "/echo?name=a+b%21&flag")
+                    {
+                        Content = new StringContent("{\"x\":1}", Encoding.UTF8, "application/json"),
+                        Headers = { { "Origin", "chrome-extension://spare" } }
+                    });
                     Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
                     Assert.Equal("application/json", ok.Content.Headers.ContentType.MediaType);
-                    Assert.Equal("*", ok.Headers.GetValues("Access-Control-Allow-Origin").Single());
+                    Assert.Equal("chrome-extension://spare", ok.Headers.GetValues("Access-Control-Allow-Origin").Single());
                     Assert.Equal("true", ok.Headers.GetValues("Access-Control-Allow-Private-Network").Single());
                     var echoed = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(await ok.Content.ReadAsStringAsync());
                     Assert.Equal("/echo", echoed["path"]);
                     Assert.Equal("a b!", echoed["name"]);
                     Assert.Equal("{\"x\":1}", echoed["body"]);
 
-                    HttpResponseMessage preflight = await client.SendAsync(new HttpRequestMessage(new HttpMethod("OPTIONS"), origin + "/echo"));
+                    // A web page gets no grant to read it.
+                    HttpResponseMessage preflight = await client.SendAsync(new HttpRequestMessage(new HttpMethod("OPTIONS"), origin + "/echo")
+                    {
+                        Headers = { { "Origin", "https://page.example" } }
+                    });
                     Assert.Equal(HttpStatusCode.NoContent, preflight.StatusCode);
                     Assert.Equal("Content-Type", preflight.Headers.GetValues("Access-Control-Allow-Headers").Single());
+                    Assert.False(preflight.Headers.Contains("Access-Control-Allow-Origin"));
+                    Assert.False(preflight.Headers.Contains("Access-Control-Allow-Private-Network"));
 
                     HttpResponseMessage failed = await client.GetAsync(origin + "/fail");
                     Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
