@@ -196,7 +196,7 @@ namespace SpareDesktopAgent
 
         /// <summary>
         /// Nothing cancels a sync that is already running; it keeps the credentials it read before
-        /// this call.
+        /// this call, but no longer saves them.
         /// </summary>
         internal void Disconnect()
         {
@@ -328,9 +328,10 @@ namespace SpareDesktopAgent
                     await PostAsync("/v1/native-attention", BuildAttention(active, item), active.AccessToken).ConfigureAwait(false);
                 }
                 // The watermark moves and is persisted after each event, so a failure mid-batch
-                // resumes after the last sent one and none is sent twice.
+                // resumes after the last sent one and none is sent twice. Only while these are still
+                // the current credentials: a disconnect or a new link meanwhile must not be undone.
                 active.LastUploadedEventId = eventId;
-                SaveCredentials(active);
+                lock (gate) if (credentials == active) SaveCredentials(active);
             }
             var nativeStatus = statusFactory() ?? new Dictionary<string, object>();
             nativeStatus["appVersion"] = ForcedUpdateGate.LocalVersion;

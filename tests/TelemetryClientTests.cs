@@ -142,6 +142,25 @@ namespace SpareDesktopAgent.Tests
         }
 
         [Fact]
+        public async Task ADisconnectDuringAnUploadIsNotUndoneByTheSync()
+        {
+            string device = await LinkInTheBrowser();
+            PollUntil(() => Device(device)["status"] != null);
+            // The saved link after a restart; the user disconnects while its sync holds a batch.
+            using (var client = new SpareTelemetryClient())
+            {
+                var finished = new ManualResetEventSlim();
+                client.Pulse(() => { finished.Set(); return null; }, (since, limit) =>
+                {
+                    client.Disconnect();
+                    return new List<Dictionary<string, object>> { new Dictionary<string, object> { { "id", since + 1 }, { "state", "idle" }, { "visibleMs", 2000 } } };
+                });
+                Assert.True(finished.Wait(20000));
+            }
+            Assert.False(File.Exists(CredentialFile));
+        }
+
+        [Fact]
         public async Task ARefusedTokenClearsTheLinkAndAReauthorizationIsSignedWithTheStoredKey()
         {
             string device = await LinkInTheBrowser();
