@@ -60,9 +60,10 @@ namespace SpareDesktopAgent
             }
             catch { }
 
+            // Defaults are written only where no file is; one that cannot be read now is kept.
             var settings = new AgentSettings();
             settings.Normalize();
-            settings.Save();
+            if (!System.IO.File.Exists(path)) settings.Save();
             return settings;
         }
 

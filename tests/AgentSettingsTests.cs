@@ -36,6 +36,12 @@ namespace SpareDesktopAgent.Tests
                 Assert.True(reloaded.IsSurfaceEnabled("kimi-desktop"));
                 Assert.True(reloaded.ShouldMonitor(false));
                 Assert.False(reloaded.ShouldMonitor(true));
+
+                // A file that does not parse is kept: Load gives defaults without saving them over it.
+                string broken = "{\"Enabled\":false,\"Style\":\"inline\" \"Frequency\":5}";
+                File.WriteAllText(Path.Combine(folder, "settings.json"), broken);
+                Assert.True(AgentSettings.Load().Enabled);
+                Assert.Equal(broken, File.ReadAllText(Path.Combine(folder, "settings.json")));
             }
         }
     }
