@@ -139,8 +139,8 @@ namespace SpareDesktopAgent
             integrationStatusLabels[definition.Id] = status;
             var toggle = new ToggleSwitch { AccessibleName = Localizer.T(definition.Name), AccessibleDescription = Localizer.T("等待状态识别"), AccessibleRole = System.Windows.Forms.AccessibleRole.CheckButton, Size = new Size(50, 26), Anchor = AnchorStyles.Top | AnchorStyles.Right };
             // Switching an integration on also requests a setup install. Switching it off only
-            // updates the core setting.
-            toggle.CheckedChanged += (_, __) => { core.SetSurfaceEnabled(definition.Id, toggle.Checked); if (toggle.Checked) SmartSetupCoordinator.RequestInstall("desktop-toggle", false); RefreshFromCore(); };
+            // updates the core setting. A refresh setting the toggle from core changes nothing.
+            toggle.CheckedChanged += (_, __) => { if (updating) return; core.SetSurfaceEnabled(definition.Id, toggle.Checked); if (toggle.Checked) SmartSetupCoordinator.RequestInstall("desktop-toggle", false); RefreshFromCore(); };
             row.Controls.Add(toggle);
             // ArrangeRow places the toggle across only; it sits in the middle of the row's height.
             toggle.Top = (row.Height - toggle.Height) / 2;

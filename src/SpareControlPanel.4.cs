@@ -35,7 +35,7 @@ namespace SpareDesktopAgent
             // turns those nested calls into no-ops so the layout does not recurse. Every arrange
             // delegate below uses the same guard.
             bool arranging = false;
-            // The evidence row has three columns when the settings window is
+            // The evidence row has four columns when the settings window is
             // wide and becomes a readable stack at the minimum width.
             Action arrangeSignals = delegate
             {
@@ -44,12 +44,11 @@ namespace SpareDesktopAgent
                 try
                 {
                     // At 680 dp or wider the four signals share one row. For example, an 800 dp
-                    // panel gives 760 dp of content and 253 dp per column. Below that width each
+                    // panel gives 760 dp of content and 190 dp per column. Below that width each
                     // signal gets the full width and stacks under the previous one.
                     bool wide = signals.Width >= Dp(680);
                     int contentWidth = Math.Max(1, signals.Width - Dp(40));
-                    // Four signals divided into three columns means the fourth starts at left + 3
-                    // × column, past the content width. Its bounds come only from FitCopy.
+                    // One column per signal, so the fourth ends at the content's right edge.
                     int columnWidth = wide ? contentWidth / headings.Length : contentWidth;
                     int rowTop = Dp(18);
                     int height = 0;

@@ -95,6 +95,23 @@ namespace SpareDesktopAgent.Tests
             }
         }
 
+        private static IEnumerable<Control> Descendants(Control parent) =>
+            parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
+
+        [Fact]
+        public void TheWideSignalsCardHoldsItsFourSignalsInOneRow()
+        {
+            using (SpareControlPanel panel = Isolated())
+            {
+                panel.Width = 1600;
+                panel.PrepareUiVerification(new NativeAccountState(), "account-link", 0);
+                Control first = Descendants(panel).Single(control => control.Text == Localizer.T("前台窗口"));
+                Control last = Descendants(panel).Single(control => control.Text == Localizer.T("检测结论"));
+                Assert.Equal(first.Top, last.Top);
+                Assert.InRange(last.Right, first.Right, last.Parent.ClientSize.Width);
+            }
+        }
+
         /// <summary>Runs the panel's one-second refresh now, as its timer does.</summary>
         private static void RefreshTick(SpareControlPanel panel)
         {
@@ -161,12 +178,21 @@ namespace SpareDesktopAgent.Tests
         [Fact]
         public void LivePanelSavesSettingsAndPickerChoicesAndHidesOnClose()
         {
-            using (new TemporaryDataHome())
+            using (TemporaryDataHome home = new TemporaryDataHome())
             using (AgentCore core = new AgentCore())
             using (NativeAccountService account = new NativeAccountService())
             using (SpareControlPanel panel = new SpareControlPanel(core, account, false))
             {
                 panel.Show();
+                // A refresh that finds an app switched on sets its switch and saves nothing.
+                core.SetSurfaceEnabled("kimi-desktop", false);
+                RefreshTick(panel);
+                core.SetSurfaceEnabled("kimi-desktop", true);
+                string settings = Path.Combine(home.Folder, "Spare", "desktop-agent", "settings.json");
+                File.Delete(settings);
+                RefreshTick(panel);
+                Assert.True(Field<Dictionary<string, ToggleSwitch>>(panel, "surfaceToggles")["kimi-desktop"].Checked);
+                Assert.False(File.Exists(settings));
                 ((ComboBox)panel.Controls.Find("settingsFrequency", true).Single()).SelectedIndex = 1;
                 Assert.Equal(3, core.GetPreferences().Frequency);
                 // The experience page saves a little after the choice; a refresh in between
