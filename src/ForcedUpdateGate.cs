@@ -451,7 +451,7 @@ namespace SpareDesktopAgent
         {
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             e.Graphics.Clear(WorkspaceAppearance.BackgroundBehind(this));
-            if (ClientSize.Width < 2 || ClientSize.Height < 2)
+            if (ClientSize.Width < 4 || ClientSize.Height < 4)
             {
                 return;
             }

@@ -256,8 +256,7 @@ namespace SpareDesktopAgent
         }
 
         /// <summary>
-        /// Disposes fonts created per label in the constructor. changeCaption and status fonts are
-        /// not released here.
+        /// Disposes fonts created per label in the constructor; status shares the coverage font.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
@@ -266,6 +265,7 @@ namespace SpareDesktopAgent
                 title.Font.Dispose();
                 current.Font.Dispose();
                 change.Font.Dispose();
+                changeCaption.Font.Dispose();
                 coverage.Font.Dispose();
                 foreach (var button in rangeButtons) button.Font.Dispose();
             }

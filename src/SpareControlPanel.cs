@@ -402,12 +402,14 @@ namespace SpareDesktopAgent
                 int width = accountLabel.PreferredWidth;
                 if (width > accountLabel.MaximumSize.Width)
                 {
+                    var tried = accountLabel.Font;
                     accountLabel.Font = WorkspaceFont(16f, FontStyle.Bold);
+                    tried.Dispose();
                     width = accountLabel.PreferredWidth;
                 }
                 accountLabel.AutoSize = false;
                 accountLabel.SetBounds((card.ClientSize.Width - width) / 2, 28, width, 34);
-                if (accountLabel.Font.Size != originalFont.Size) originalFont.Dispose();
+                originalFont.Dispose();
             };
             accountLabel.TextChanged += delegate { fitAccountLabel(); };
             RoundedPanel privacy = new RoundedPanel { BackColor = PaleBlue, Radius = 14 };
