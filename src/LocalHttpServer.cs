@@ -82,7 +82,10 @@ namespace SpareDesktopAgent
             string body = "";
             if (context.Request.HasEntityBody)
             {
-                using (StreamReader reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding ?? Encoding.UTF8))
+                // ContentEncoding is never null: without a declared charset it is the system's ANSI
+                // page, so an undeclared body is read as the UTF-8 that JSON is.
+                string type = context.Request.ContentType ?? "";
+                using (StreamReader reader = new StreamReader(context.Request.InputStream, type.IndexOf("charset=", StringComparison.OrdinalIgnoreCase) >= 0 ? context.Request.ContentEncoding : Encoding.UTF8))
                 {
                     body = reader.ReadToEnd();
                 }

@@ -51,6 +51,12 @@ namespace SpareDesktopAgent.Tests
                     Assert.Equal("a b!", echoed["name"]);
                     Assert.Equal("{\"x\":1}", echoed["body"]);
 
+                    // A body that declares no charset is read as UTF-8.
+                    var plain = new ByteArrayContent(Encoding.UTF8.GetBytes("{\"label\":\"终端 Café\"}"));
+                    plain.Headers.TryAddWithoutValidation("Content-Type", "application/json");
+                    HttpResponseMessage undeclared = await client.PostAsync(origin + "/echo", plain);
+                    Assert.Equal("{\"label\":\"终端 Café\"}", new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(await undeclared.Content.ReadAsStringAsync())["body"]);
+
                     // A web page gets no grant to read it.
                     HttpResponseMessage preflight = await client.SendAsync(new HttpRequestMessage(new HttpMethod("OPTIONS"), origin + "/echo")
                     {
