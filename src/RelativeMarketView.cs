@@ -175,7 +175,7 @@ namespace SpareDesktopAgent
                             Localizer.T("各平台共用服务器行情 · UTC") + " · " +
                             Localizer.T((series == null || series.HasPartialCoverage)
                                 ? "仅显示已收到的记录，历史覆盖不完整。"
-                                : "首个有效记录为 100%");
+                                : "历史覆盖完整。");
             // Status checks run in priority order: no state, connection failure, no history,
             // staleness, then missing valid value.
             status.Text = marketState == null
