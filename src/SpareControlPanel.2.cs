@@ -60,6 +60,7 @@ namespace SpareDesktopAgent
         }
         private void SetDiagnosticHint(string message)
         {
+            diagnosticHintSet = !string.IsNullOrEmpty(message);
             if (diagnosticHint != null) diagnosticHint.Text = Localizer.T(message ?? "");
         }
 
@@ -465,9 +466,9 @@ namespace SpareDesktopAgent
             if (diagnosticSurface != null) diagnosticSurface.Text = string.IsNullOrEmpty(snapshot.SnapshotPlatform) ? Localizer.T("未检测到支持的 AI 窗口") : snapshot.SnapshotPlatform;
             if (diagnosticScore != null) diagnosticScore.Text = snapshot.SnapshotScore + " / 9";
             if (diagnosticEvents != null) diagnosticEvents.Text = snapshot.LastEventId.ToString();
-            // The hint is filled only when empty, so a message set through SetDiagnosticHint is
-            // not overwritten by the periodic refresh.
-            if (diagnosticHint != null && string.IsNullOrEmpty(diagnosticHint.Text)) diagnosticHint.Text = snapshot.Active ? Localizer.T("正在监听 ") + snapshot.ActivePlatform + Localizer.T(" 的等待会话。") : Localizer.T("每秒自动更新，不会读取对话内容。");
+            // The refresh keeps the hint current until a message is set through SetDiagnosticHint,
+            // which the periodic refresh does not overwrite.
+            if (diagnosticHint != null && !diagnosticHintSet) diagnosticHint.Text = snapshot.Active ? Localizer.T("正在监听 ") + snapshot.ActivePlatform + Localizer.T(" 的等待会话。") : Localizer.T("每秒自动更新，不会读取对话内容。");
             if (accountStatus != null) accountStatus.Text = Localizer.T(core.GetAccountStatus());
             if (accountConnectButton != null) { bool connected = core.IsAccountConnected(); bool inProgress = core.IsAccountConnecting(); accountConnectButton.Enabled = !connected && !inProgress; accountConnectButton.Text = Localizer.T(connected ? "已连接" : inProgress ? "正在连接…" : "登录 Spare"); accountDisconnectButton.Visible = connected; }
             if (preview != null && !string.Equals(preview.StyleKey, snapshot.Style, StringComparison.OrdinalIgnoreCase)) { preview.StyleKey = snapshot.Style; preview.Invalidate(); }

@@ -46,6 +46,7 @@ namespace SpareDesktopAgent
         private Label earningsQualified, earningsDuration, earningsPlatform, earningsAccountName, earningsAccountStatus;
         private Label settledStatus, earningsEligibilityNotice, experienceHint, setupHint;
         private Label diagnosticSurface, diagnosticScore, diagnosticEvents, diagnosticHint, accountStatus;
+        private bool diagnosticHintSet;
         private Label accountLabel, accountMessage, accountError;
         private Label[] settledAmounts;
         private Button accountConnectButton, accountDisconnectButton, accountSubmit;
