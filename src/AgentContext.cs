@@ -55,6 +55,8 @@ namespace SpareDesktopAgent
                 Visible = true
             };
             core.StatusNotification += ShowStatusNotification;
+            if (!core.LocalServersListening)
+                ShowStatusNotification(Localizer.T("本机端口 17323 或 17321 无法监听，浏览器扩展或终端桥接不可用。"));
             tray.DoubleClick += (sender, args) => ShowPanel();
             ContextMenuStrip menu = new ContextMenuStrip();
             openSpareItem = new ToolStripMenuItem(Localizer.T("打开 Spare"), null, (sender, args) => ShowPanel());

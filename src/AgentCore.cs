@@ -62,9 +62,11 @@ namespace SpareDesktopAgent
             telemetry = new SpareTelemetryClient();
             server = new LocalHttpServer(17323, HandleRequest);
             bridgeServer = new LocalHttpServer(17321, HandleBridgeRequest);
-            server.Start();
-            bridgeServer.Start();
+            // Both are started; the tray reports a port that could not be listened on.
+            LocalServersListening = server.Start() & bridgeServer.Start();
         }
+
+        internal bool LocalServersListening { get; private set; }
 
         public void Poll()
         {

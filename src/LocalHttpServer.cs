@@ -22,7 +22,10 @@ namespace SpareDesktopAgent
             this.handler = handler;
         }
 
-        public void Start()
+        /// <summary>
+        /// Returns false when the port cannot be listened on (taken, or not reserved for this user).
+        /// </summary>
+        public bool Start()
         {
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             try
@@ -31,12 +34,13 @@ namespace SpareDesktopAgent
             }
             catch
             {
-                return;
+                return false;
             }
             thread = new Thread(ListenLoop);
             thread.IsBackground = true;
             thread.Name = "SpareDesktopAgentHttp";
             thread.Start();
+            return true;
         }
 
         private void ListenLoop()
