@@ -26,7 +26,7 @@ namespace SpareDesktopAgent
                 DesktopAIDiagnostics.Write(args[1]);
                 return;
             }
-            bool startedInBackground = args == null ||
+            bool showPanel = args == null ||
                 !args.Any(item => string.Equals(item, "--background", StringComparison.OrdinalIgnoreCase));
 
             bool created;
@@ -40,7 +40,7 @@ namespace SpareDesktopAgent
                 {
                     // A silent restart must not bring a new panel to the foreground
                     // over the user's work. Direct open/shortcut launches still reveal it.
-                    if (startedInBackground)
+                    if (showPanel)
                         RequestExistingPanel();
                     return;
                 }
@@ -49,7 +49,7 @@ namespace SpareDesktopAgent
                 // The update check runs before any window or tray icon is created, so an outdated
                 // copy exits without UI.
                 if (!ForcedUpdateGate.RequireCurrentVersion()) return;
-                Application.Run(new AgentContext(startedInBackground));
+                Application.Run(new AgentContext(showPanel));
             }
         }
 
