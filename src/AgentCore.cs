@@ -87,8 +87,8 @@ namespace SpareDesktopAgent
                 if (session != null && session.Overlay != null)
                 {
                     WindowIdentity foreground = WindowInspector.GetForegroundIdentity();
-                    session.Overlay.Pulse(foreground.Valid && (IntPtr)foreground.Handle == session.WindowHandle);
-                    AdvanceRewardSession(foreground.Valid && (IntPtr)foreground.Handle == session.WindowHandle);
+                    session.Overlay.Pulse(foreground.Valid && foreground.Handle == session.WindowHandle);
+                    AdvanceRewardSession(foreground.Valid && foreground.Handle == session.WindowHandle);
                 }
                 if (!MonitoringEnabled)
                 {
@@ -110,7 +110,7 @@ namespace SpareDesktopAgent
                         if (lifecycle.ActiveWindow == IntPtr.Zero && observed.IsTarget)
                         {
                             WindowIdentity foreground = WindowInspector.GetForegroundIdentity();
-                            observed.IsForeground = foreground.Valid && (IntPtr)foreground.Handle == observed.WindowHandle && foreground.ProcessId == observed.ProcessId;
+                            observed.IsForeground = foreground.Valid && foreground.Handle == observed.WindowHandle && foreground.ProcessId == observed.ProcessId;
                         }
                         lastSnapshot = observed;
                         bool enabled = MonitoringEnabled &&
@@ -188,7 +188,7 @@ namespace SpareDesktopAgent
 
         private void BeginSession(SignalSnapshot snap, DateTime now)
         {
-            string sourceId = "desktop:" + snap.PlatformId + ":" + ((IntPtr)snap.WindowHandle).ToInt64().ToString("x");
+            string sourceId = "desktop:" + snap.PlatformId + ":" + snap.WindowHandle.ToInt64().ToString("x");
             session = new Session
             {
                 ClientSessionId = Guid.NewGuid().ToString("N"),
@@ -588,7 +588,7 @@ namespace SpareDesktopAgent
             foreach (NativeBrowserSession session in nativeBrowserSessions.Values.ToArray())
             {
                 if (session.Overlay == null) continue;
-                bool active = foreground.Valid && (IntPtr)foreground.Handle == session.WindowHandle;
+                bool active = foreground.Valid && foreground.Handle == session.WindowHandle;
                 session.Overlay.Pulse(active);
             }
         }
