@@ -321,8 +321,8 @@ namespace SpareDesktopAgent
                     }
                 case "/config":
                 {
-                    string ignored = Get(query, "adSource", "");
-                    if (!string.IsNullOrEmpty(ignored)) SetAdSource(ignored);
+                    string adSource = Get(query, "adSource", "");
+                    if (!string.IsNullOrEmpty(adSource)) SetAdSource(adSource);
                     return ConfigPayload();
                 }
                 case "/snapshot":
