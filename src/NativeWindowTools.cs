@@ -44,7 +44,7 @@ namespace SpareDesktopAgent
             if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return;
             try
             {
-                int version = 2; DwmSetWindowAttribute(handle, 33, ref version, 4);
+                int cornerPreference = 2; DwmSetWindowAttribute(handle, 33, ref cornerPreference, 4);
                 int value = 2; DwmSetWindowAttribute(handle, 38, ref value, 4);
             }
             catch { }
