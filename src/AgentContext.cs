@@ -29,7 +29,7 @@ namespace SpareDesktopAgent
         {
             // Named auto-reset event shared per session, so another launch can ask this instance
             // to show its panel; the poll timer consumes one request per signal.
-            showPanelRequest = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\SpareDesktopAgent.ShowPanel");
+            showPanelRequest = new EventWaitHandle(false, EventResetMode.AutoReset, Program.WakePanelEvent);
             core = new AgentCore();
             // Setup failures are swallowed so the agent still starts with whatever environment it
             // finds.
