@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Timer = System.Windows.Forms.Timer;
 

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
-using System.Windows.Automation;
-using System.Windows.Forms;
 
 namespace SpareDesktopAgent
 {

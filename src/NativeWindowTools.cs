@@ -1,9 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-using System.Web.Script.Serialization;
-using System.Windows.Automation;
-using System.Windows.Forms;
 
 namespace SpareDesktopAgent
 {

@@ -1,11 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Automation;
-using System.Windows.Forms;
-
 namespace SpareDesktopAgent
 {
     /// <summary>

@@ -1,11 +1,7 @@
 using System;
 using System.Linq;
-using System.Runtime.Versioning;
-using System.Net.WebSockets;
 using System.Threading;
-using System.Windows.Automation;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace SpareDesktopAgent
 {
