@@ -247,8 +247,7 @@ namespace SpareDesktopAgent
                 }
                 DesktopShell.Open(WebBase + "/login/user?next=" + Uri.EscapeDataString(authorizationUrl));
                 lock (gate) status = "请在浏览器中确认当前账户";
-                DateTime started2 = DateTime.UtcNow;
-                DateTime expiresAt = started2.AddMinutes(10);
+                DateTime expiresAt = DateTime.UtcNow.AddMinutes(10);
                 // The server's expiresAt replaces the ten-minute default when it parses; its local
                 // time is converted to UTC to compare with UtcNow.
                 if (DateTime.TryParse(ReadString(started, "expiresAt"), out DateTime parsed)) expiresAt = parsed.ToUniversalTime();
