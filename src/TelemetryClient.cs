@@ -499,8 +499,8 @@ namespace SpareDesktopAgent
         /// </summary>
         private static string ExportPublicKeyPem(RSACryptoServiceProvider rsa)
         {
-            RSAParameters p = rsa.ExportParameters(false);
-            byte[] rsaKey = Sequence(Integer(p.Modulus), Integer(p.Exponent));
+            RSAParameters parameters = rsa.ExportParameters(false);
+            byte[] rsaKey = Sequence(Integer(parameters.Modulus), Integer(parameters.Exponent));
             byte[] oid = Hex("300d06092a864886f70d0101010500");
             // The leading zero byte is the BIT STRING unused-bits count.
             byte[] bitString = Tag(3, new byte[1].Concat(rsaKey).ToArray());
