@@ -101,7 +101,7 @@ namespace SpareDesktopAgent
         {
             // Only the first creative is ever shown or reported. An offer with an empty ads array
             // throws here.
-            get { var a = offer.ads[0]; return new SponsorCreative { Label = "广告", Brand = a.brand, Title = a.adLine, Body = "", Cta = "了解更多", Url = a.clickUrl }; }
+            get { var creative = offer.ads[0]; return new SponsorCreative { Label = "广告", Brand = creative.brand, Title = creative.adLine, Body = "", Cta = "了解更多", Url = creative.clickUrl }; }
         }
         internal void Pulse(bool visible, int idleMs)
         {
@@ -133,13 +133,13 @@ namespace SpareDesktopAgent
         }
         private Dictionary<string, object> Event(string type, int visibleMs, bool visible, int idleMs)
         {
-            var a = offer.ads[0]; var version = ForcedUpdateGate.LocalVersion; const string host = "desktop";
+            var creative = offer.ads[0]; var version = ForcedUpdateGate.LocalVersion; const string host = "desktop";
             // attentionState buckets idle time: under 5000 ms is active, under 30000 ms is recent,
             // anything else is idle. For example, 12000 ms gives recent.
-            var data = new Dictionary<string, object> { ["eventUuid"] = Guid.NewGuid().ToString(), ["eventType"] = type, ["sessionToken"] = offer.sessionToken, ["deviceId"] = deviceId, ["adId"] = a.adId, ["campaignId"] = a.campaignId, ["surface"] = a.surface, ["occurredAt"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture), ["visibleMs"] = visibleMs, ["viewable"] = visible, ["documentHidden"] = !visible, ["documentFocused"] = visible, ["paneId"] = paneId, ["extensionVersion"] = version, ["hostVersion"] = host, ["pointerIdleMs"] = idleMs, ["keyboardIdleMs"] = idleMs, ["attentionState"] = idleMs < 5000 ? "active" : idleMs < 30000 ? "recent" : "idle" };
+            var data = new Dictionary<string, object> { ["eventUuid"] = Guid.NewGuid().ToString(), ["eventType"] = type, ["sessionToken"] = offer.sessionToken, ["deviceId"] = deviceId, ["adId"] = creative.adId, ["campaignId"] = creative.campaignId, ["surface"] = creative.surface, ["occurredAt"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture), ["visibleMs"] = visibleMs, ["viewable"] = visible, ["documentHidden"] = !visible, ["documentFocused"] = visible, ["paneId"] = paneId, ["extensionVersion"] = version, ["hostVersion"] = host, ["pointerIdleMs"] = idleMs, ["keyboardIdleMs"] = idleMs, ["attentionState"] = idleMs < 5000 ? "active" : idleMs < 30000 ? "recent" : "idle" };
             // The signature covers this positional array, not the dictionary. The order of
             // elements, the fixed -1 and "" slots and the value types all change the signed bytes.
-            var payload = new object[] { data["eventUuid"], type, offer.sessionToken, deviceId, a.adId, a.campaignId, a.surface, data["occurredAt"], visibleMs, visible, !visible, visible, paneId, -1, -1, version, host, "", idleMs, idleMs, data["attentionState"], "" };
+            var payload = new object[] { data["eventUuid"], type, offer.sessionToken, deviceId, creative.adId, creative.campaignId, creative.surface, data["occurredAt"], visibleMs, visible, !visible, visible, paneId, -1, -1, version, host, "", idleMs, idleMs, data["attentionState"], "" };
             data["deviceSignature"] = sign(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(payload)));
             return data;
         }
