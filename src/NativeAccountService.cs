@@ -51,7 +51,7 @@ namespace SpareDesktopAgent
             market = new MarketHistoryStore(marketClient.LoadAsync);
             market.Changed += MarketChanged;
             credentials = LoadCredentials();
-            RestoreMarketObservations();
+            ResetAccountData();
             if (credentials != null) PublishFromCredentials("准备同步");
         }
 
@@ -409,7 +409,7 @@ namespace SpareDesktopAgent
                 // Memory is cleared before the file is deleted; if deletion fails, the file is
                 // still ignored for this session and a new guest is made.
                 credentials = null;
-                RestoreMarketObservations();
+                ResetAccountData();
                 pendingKey = null; pendingEmail = null; pendingChallenge = null;
                 try{var path=CredentialPath();if(File.Exists(path))File.Delete(path);}catch{}
                 Publish(new NativeAccountState{IsGuest=true,AccountLabel="游客账户",Message="正在切换到新的游客身份…"});
@@ -448,7 +448,7 @@ namespace SpareDesktopAgent
                 // catch.
                 SaveCredentials(value);
                 credentials = value;
-                RestoreMarketObservations();
+                ResetAccountData();
                 pendingKey = null; pendingEmail = null; pendingChallenge = null;
                 PublishFromCredentials("状态正常", response.user.earningsEligible);
             }
@@ -547,7 +547,7 @@ namespace SpareDesktopAgent
             });
         }
 
-        private void RestoreMarketObservations()
+        private void ResetAccountData()
         {
             earnings=null;identities=null;earningsConnectionFailed=false;
             market.Reset();
