@@ -77,7 +77,7 @@ namespace SpareDesktopAgent {
             this.load=load;this.clock=clock??(()=>DateTime.UtcNow);} internal MarketHistorySnapshot Snapshot { get { lock(gate){
                 // Returns a fresh snapshot of the selected range; IsLoading reflects any active
                 // request, and a range never loaded yields null history.
-                MarketHistorySnapshot history;snapshots.TryGetValue(selected,out history);return new(selected,history?.History,history?.Series,history?.ReceivedUtc,history?.ConnectionFailed??false,active!=null);}
+                MarketHistorySnapshot current;snapshots.TryGetValue(selected,out current);return new(selected,current?.History,current?.Series,current?.ReceivedUtc,current?.ConnectionFailed??false,active!=null);}
                 } } internal void SelectRange(string range) {
             // Cancelling an in-flight load clears that range's back-off so it can be fetched
             // promptly when selected again.
