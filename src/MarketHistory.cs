@@ -86,8 +86,7 @@ namespace SpareDesktopAgent {
 ; }
             // Cancellation and the Changed event run outside the lock so handlers can read
             // Snapshot without deadlocking.
-            stop?.Cancel(); var changed =
-Changed; changed?.Invoke(this, EventArgs.Empty);
+            stop?.Cancel(); Changed?.Invoke(this, EventArgs.Empty);
         }
         internal void Reset() {
             CancellationTokenSource stop;
