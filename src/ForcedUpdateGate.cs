@@ -127,7 +127,7 @@ namespace SpareDesktopAgent
         {
             protected override WebRequest GetWebRequest(Uri address)
             {
-                var request = (WebRequest)base.GetWebRequest(address);
+                var request = base.GetWebRequest(address);
                 request.Timeout = 5000;
                 var http = request as HttpWebRequest;
                 if (http != null)
