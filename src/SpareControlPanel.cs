@@ -33,7 +33,6 @@ namespace SpareDesktopAgent
                 // to page.Add, for example 440 for four surfaces.
                 rowTop += 110;
             }
-            bool arrangingRows = false;
             rows.Resize += delegate { ArrangeIntegrationRows(rows); };
             // Rows are rearranged both when the container resizes and when any single row changes
             // size.
