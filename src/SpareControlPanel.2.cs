@@ -439,7 +439,7 @@ namespace SpareDesktopAgent
             {
                 // Browser rows show the extension setup status, while the others show the core's
                 // detection status.
-                ToggleSwitch toggle; if (surfaceToggles.TryGetValue(definition.Id, out toggle)) { toggle.Checked = core.IsSurfaceEnabled(definition.Id); Label status; if (integrationStatusLabels.TryGetValue(definition.Id, out status)) { var status2 = definition.Id == "chrome" || definition.Id == "edge" ? SpareSetupManager.BrowserExtensionStatus(definition.Id) : core.GetDetectionStatus(definition.Id); status.Text = Localizer.T(status2); } }
+                ToggleSwitch toggle; if (surfaceToggles.TryGetValue(definition.Id, out toggle)) { toggle.Checked = core.IsSurfaceEnabled(definition.Id); Label status; if (integrationStatusLabels.TryGetValue(definition.Id, out status)) status.Text = Localizer.T(definition.Id == "chrome" || definition.Id == "edge" ? SpareSetupManager.BrowserExtensionStatus(definition.Id) : core.GetDetectionStatus(definition.Id)); }
             }
             int frequencyIndex = IndexFromFrequency(snapshot.Frequency);
             // The index is assigned only when it differs, so an unchanged value raises no
