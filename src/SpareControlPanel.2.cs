@@ -85,10 +85,10 @@ namespace SpareDesktopAgent
             }
 
             var header = new Panel { BackColor = Canvas, Name = "pageHeader" };
-            var heading = MakeLabel(title, 21f, System.Drawing.FontStyle.Bold, MainText);
+            var heading = MakeLabel(title, 21f, FontStyle.Bold, MainText);
             heading.Name = "pageHeading";
             heading.Dock = DockStyle.Top;
-            var description = MakeLabel(subtitle, 9.3f, System.Drawing.FontStyle.Regular, Muted);
+            var description = MakeLabel(subtitle, 9.3f, FontStyle.Regular, Muted);
             description.Name = "pageDescription";
             description.AutoSize = false;
             description.Dock = DockStyle.Fill;
@@ -134,11 +134,11 @@ namespace SpareDesktopAgent
         {
             var row = new RoundedPanel { Height = 98, BackColor = Surface, Radius = 16, BorderColor = Border, BorderWidth = 0.6f };
             var brand = WorkspaceBrandImages.Create(definition.Id); row.Controls.Add(brand);
-            var name = MakeLabel(definition.Name, 10.5f, System.Drawing.FontStyle.Bold, MainText); name.Location = new Point(18, 12); row.Controls.Add(name);
-            var detail = MakeLabel(definition.Detail, 9f, System.Drawing.FontStyle.Regular, Muted); detail.AutoSize = false; detail.AutoEllipsis = true; detail.SetBounds(18, 34, 280, 22); row.Controls.Add(detail);
-            var status = MakeLabel("待检测 · 请打开 AI 客户端", 9f, System.Drawing.FontStyle.Regular, Muted); status.AutoSize = false; status.AutoEllipsis = true; status.SetBounds(18, 61, 280, 22); row.Controls.Add(status);
+            var name = MakeLabel(definition.Name, 10.5f, FontStyle.Bold, MainText); name.Location = new Point(18, 12); row.Controls.Add(name);
+            var detail = MakeLabel(definition.Detail, 9f, FontStyle.Regular, Muted); detail.AutoSize = false; detail.AutoEllipsis = true; detail.SetBounds(18, 34, 280, 22); row.Controls.Add(detail);
+            var status = MakeLabel("待检测 · 请打开 AI 客户端", 9f, FontStyle.Regular, Muted); status.AutoSize = false; status.AutoEllipsis = true; status.SetBounds(18, 61, 280, 22); row.Controls.Add(status);
             integrationStatusLabels[definition.Id] = status;
-            var toggle = new ToggleSwitch { AccessibleName = Localizer.T(definition.Name), AccessibleDescription = Localizer.T("等待状态识别"), AccessibleRole = System.Windows.Forms.AccessibleRole.CheckButton, Size = new Size(50, 26), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+            var toggle = new ToggleSwitch { AccessibleName = Localizer.T(definition.Name), AccessibleDescription = Localizer.T("等待状态识别"), AccessibleRole = AccessibleRole.CheckButton, Size = new Size(50, 26), Anchor = AnchorStyles.Top | AnchorStyles.Right };
             // Switching an integration on also requests a setup install. Switching it off only
             // updates the core setting. A refresh setting the toggle from core changes nothing.
             toggle.CheckedChanged += (_, __) => { if (updating) return; core.SetSurfaceEnabled(definition.Id, toggle.Checked); if (toggle.Checked) SmartSetupCoordinator.RequestInstall("desktop-toggle", false); RefreshFromCore(); };
@@ -183,7 +183,7 @@ namespace SpareDesktopAgent
 
         private Button StyleChoiceButton(string key, string title, string detail)
         {
-            var choice = new MorphIconButton { IconKind = SpareControlPanel.StyleIconKind(key), IconSize = 17, IconGap = 8, CornerRadius = 11 };
+            var choice = new MorphIconButton { IconKind = StyleIconKind(key), IconSize = 17, IconGap = 8, CornerRadius = 11 };
             choice.Tag = key;
             choice.Text = Localizer.T(title) + Environment.NewLine + Localizer.T(detail);
             choice.FlatStyle = FlatStyle.Flat;
@@ -227,10 +227,10 @@ namespace SpareDesktopAgent
                 var divider = new Panel { BackColor = Border, Height = 1, Dock = DockStyle.Top };
                 row.Controls.Add(divider);
             }
-            var titleLabel = MakeLabel(title, 10f, System.Drawing.FontStyle.Bold, MainText);
+            var titleLabel = MakeLabel(title, 10f, FontStyle.Bold, MainText);
             titleLabel.Location = new Point(18, 11);
             row.Controls.Add(titleLabel);
-            var detailLabel = MakeLabel(detail, 8.5f, System.Drawing.FontStyle.Regular, Muted);
+            var detailLabel = MakeLabel(detail, 8.5f, FontStyle.Regular, Muted);
             detailLabel.Location = new Point(18, 32);
             row.Controls.Add(detailLabel);
             trailing.Anchor = AnchorStyles.Top | AnchorStyles.Right;
@@ -249,8 +249,8 @@ namespace SpareDesktopAgent
             // Tiles are placed every 300 px, which is 278 px of width plus a 22 px gap.
             tile.Location = new Point(index * 300, 0);
             var icon = new MorphIconButton { IconKind = kind, IconPlacement = SpareMorphIconPlacement.Center, IconSize = 21 }; icon.Text = ""; icon.ForeColor = Accent; icon.BackColor = Surface; icon.FlatStyle = FlatStyle.Flat; icon.FlatAppearance.BorderSize = 0; icon.TabStop = false; icon.Cursor = Cursors.Hand; icon.Size = new Size(34, 30); icon.Location=new Point(10, 10); tile.Controls.Add(icon);
-            var heading = MakeLabel(title, 10f, System.Drawing.FontStyle.Bold, MainText); heading.AutoSize = false; heading.Size = new Size(240, 22); heading.Location = new Point(18, 52); tile.Controls.Add(heading);
-            var copy = MakeLabel(detail, 8.5f, System.Drawing.FontStyle.Regular, Muted); copy.AutoSize = false; copy.Size = new Size(240, 22); copy.Location = new Point(18, 75); tile.Controls.Add(copy);
+            var heading = MakeLabel(title, 10f, FontStyle.Bold, MainText); heading.AutoSize = false; heading.Size = new Size(240, 22); heading.Location = new Point(18, 52); tile.Controls.Add(heading);
+            var copy = MakeLabel(detail, 8.5f, FontStyle.Regular, Muted); copy.AutoSize = false; copy.Size = new Size(240, 22); copy.Location = new Point(18, 75); tile.Controls.Add(copy);
             tile.Resize += (_, __) => { heading.Width = Math.Max(120, tile.ClientSize.Width - 36); copy.Width = Math.Max(120, tile.ClientSize.Width - 36); };
             tile.Click += action;
             // Child controls would swallow clicks, so each one forwards to the same action. Only
@@ -295,11 +295,11 @@ namespace SpareDesktopAgent
             }
         }
 
-        private static Label MakeLabel(string text, float size, System.Drawing.FontStyle style, Color color)
+        private static Label MakeLabel(string text, float size, FontStyle style, Color color)
         {
             return new WorkspaceLabel { Text = Localizer.T(text), ForeColor = color, Font = WorkspaceFont(size, style), AutoSize = true, BackColor = Color.Transparent };
         }
-        private static System.Drawing.Font WorkspaceFont(float size, FontStyle style = System.Drawing.FontStyle.Regular)
+        private static Font WorkspaceFont(float size, FontStyle style = FontStyle.Regular)
         { return WorkspaceFonts.Create(size, style, Localizer.DisplayCulture.Name); }
 
         private Label MakeValueLabel(string value)
