@@ -104,9 +104,9 @@ namespace SpareDesktopAgent
                 // keeps the width valid while the header has no size yet.
                 heading.MaximumSize = new Size(Math.Max(1, header.ClientSize.Width), 0); description.MaximumSize = new Size(Math.Max(1, header.ClientSize.Width), 0);
                 // Narrow headers under 520 px use tighter spacing between heading and description.
-                int uniform = header.ClientSize.Width >= 520 ? Dp(14) : Dp(8);
-                heading.Margin = new Padding(0, 0, 0, uniform);
-                description.Margin = new Padding(0, uniform, 0, 0);
+                int spacing = header.ClientSize.Width >= 520 ? Dp(14) : Dp(8);
+                heading.Margin = new Padding(0, 0, 0, spacing);
+                description.Margin = new Padding(0, spacing, 0, 0);
             }
             header.SizeChanged += (_, __) => LayoutHeader();
             description.TextChanged += (_, __) => LayoutHeader();
