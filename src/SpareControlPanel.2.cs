@@ -460,7 +460,7 @@ namespace SpareDesktopAgent
             if (statusLabel != null) statusLabel.Text = "● " + Localizer.T(snapshot.Enabled ? "已开启" : "已暂停");
             if (earningsQualified != null) SetMetric(earningsQualified, snapshot.QualifiedViews.ToString(), MainText);
             if (earningsDuration != null) SetMetric(earningsDuration, FormatDuration(snapshot.TotalVisibleMilliseconds), MainText);
-            if (earningsPlatform != null) SetMetric(earningsPlatform, snapshot.Active ? snapshot.ActivePlatform : Localizer.T("待识别"), MainText);
+            if (heroPlatform != null) SetMetric(heroPlatform, snapshot.Active ? snapshot.ActivePlatform : Localizer.T("待识别"), MainText);
             // This runs on every refresh, not only when the snapshot changes.
             UpdateRelativeMarket(account.State);
             if (diagnosticSurface != null) diagnosticSurface.Text = string.IsNullOrEmpty(snapshot.SnapshotPlatform) ? Localizer.T("未检测到支持的 AI 窗口") : snapshot.SnapshotPlatform;

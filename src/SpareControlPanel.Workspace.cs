@@ -43,7 +43,7 @@ namespace SpareDesktopAgent
         private ToggleSwitch serviceToggle, settingsEnabled, settingsNotifications, settingsBattery, settingsStartup;
         private ComboBox frequencyPicker, adSourcePicker, languagePicker, settingsStyle, settingsFrequency, settingsLanguage;
         private Label statusLabel, heroStatus, heroServiceCopy, heroWaiting, heroIntegrations, heroToday, overviewMarketPrice;
-        private Label earningsQualified, earningsDuration, earningsPlatform, earningsAccountName, earningsAccountStatus;
+        private Label earningsQualified, earningsDuration, heroPlatform, earningsAccountName, earningsAccountStatus;
         private Label settledStatus, earningsEligibilityNotice, experienceHint, setupHint;
         private Label diagnosticSurface, diagnosticScore, diagnosticEvents, diagnosticHint, accountStatus;
         private bool diagnosticHintSet;
@@ -340,9 +340,9 @@ namespace SpareDesktopAgent
             };
             heroWaiting = MakeMetric("0", "等待中");
             heroIntegrations = MakeMetric("0", "已启用集成");
-            earningsPlatform = MakeMetric("待识别", "当前平台");
+            heroPlatform = MakeMetric("待识别", "当前平台");
             overviewMarketPrice = MakeMetric("—", "注意力指数");
-            Label[] metrics = { heroWaiting, heroIntegrations, earningsPlatform, overviewMarketPrice };
+            Label[] metrics = { heroWaiting, heroIntegrations, heroPlatform, overviewMarketPrice };
             hero.Controls.AddRange(new Control[] { heroStatus, heroServiceCopy, serviceToggle });
             hero.Controls.AddRange(metrics);
             hero.Resize += delegate
