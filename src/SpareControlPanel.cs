@@ -681,9 +681,9 @@ namespace SpareDesktopAgent
         private void BuildDiagnosticsPage()
         {
             PageLayout page = NewPage("diagnostics", "连接与诊断", "查看前台 AI 信号、本地服务和事件账本的实时状态。");
-            Button export = FlatCommand("本机记录", SpareMorphIconKind.Chart, Surface, MainText);
-            export.Click += delegate { ShowPage("activity"); };
-            page.Add(export, 38, 14);
+            Button activity = FlatCommand("本机记录", SpareMorphIconKind.Chart, Surface, MainText);
+            activity.Click += delegate { ShowPage("activity"); };
+            page.Add(activity, 38, 14);
             RoundedPanel signals = new RoundedPanel { BackColor = Surface, Radius = 16, Name = "diagnosticSignals" };
             Label surfaceHeading = MakeLabel("前台信号", 9f, FontStyle.Regular, Muted);
             Label scoreHeading = MakeLabel("检测评分", 9f, FontStyle.Regular, Muted);
