@@ -586,12 +586,12 @@ namespace SpareDesktopAgent
             return button;
         }
 
-        private static Label MakeLabel(string text, float size, FontStyle style, Color color, Color background, Point location, Size bounds)
+        private static Label MakeLabel(string text, float size, FontStyle style, Color color, Color background, Point location, Size labelSize)
         {
             Label label = MakeLabel(text, size, style, color);
             label.AutoSize = false;
             label.BackColor = background;
-            label.Bounds = new Rectangle(location, bounds);
+            label.Bounds = new Rectangle(location, labelSize);
             return label;
         }
 
