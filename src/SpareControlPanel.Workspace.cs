@@ -105,8 +105,8 @@ namespace SpareDesktopAgent
             BuildEarningsPage();
             BuildAccountPage();
             accountUiInitialized = true;
-            // The earlier generation's device-link panel is built first and lays out its own labels;
-            // the diagnostics page then takes the shared fields, and the older labels follow them.
+            // The device-link panel is built first and lays out its own labels; the diagnostics
+            // page then takes the shared fields, and the device-link labels follow them.
             BuildSignalPage();
             Label linkStatus = accountStatus, linkHint = diagnosticHint;
             BuildSettingsPage();
@@ -189,7 +189,7 @@ namespace SpareDesktopAgent
             base.Dispose(disposing);
         }
 
-        /// <summary>The once-a-second refresh: the dashboard, then the store rows of the earlier generation.</summary>
+        /// <summary>The once-a-second refresh: the dashboard, then the integration rows of the store page.</summary>
         private void RefreshAll()
         {
             RefreshFromCore();
