@@ -385,7 +385,7 @@ namespace SpareDesktopAgent {
       // Buttons size to their text but keep a minimum of 122 × 38 dp.
       if (button != null) { button.AutoSize = true; button.AutoSizeMode = AutoSizeMode.GrowAndShrink; button.MinimumSize = new Size(Dp(122), Dp(38)); }
       accountActions.Controls.Add(control);
-      ((FlowLayoutPanel)accountActions).SetFlowBreak(control, breakAfter);
+      accountActions.SetFlowBreak(control, breakAfter);
     }
     private sealed class SurfaceDefinition {
       public string Id;
