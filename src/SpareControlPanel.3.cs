@@ -156,8 +156,8 @@ namespace SpareDesktopAgent {
           // The withdrawal panel is at most 350 dp wide and is centered. For example, a 600 px
           // card at 96 DPI gives an available width of 552, so the panel is 350 wide at x = 125. A
           // narrower card shrinks the panel to the available width.
-          int minimumPanelWidth = Math.Min(available, Dp(350));
-          withdrawalPanel.SetBounds((settlementCard.Width - minimumPanelWidth) / 2, withdrawalTitle.Bottom + Dp(1), minimumPanelWidth, withdrawalPanel.PreferredHeight);
+          int panelWidth = Math.Min(available, Dp(350));
+          withdrawalPanel.SetBounds((settlementCard.Width - panelWidth) / 2, withdrawalTitle.Bottom + Dp(1), panelWidth, withdrawalPanel.PreferredHeight);
           // The card grows to fit its content. This raises SizeChanged, which the guard absorbs,
           // and the page layout then restacks the rows below.
           settlementCard.Height = withdrawalPanel.Bottom + pad;
