@@ -46,7 +46,7 @@ namespace SpareDesktopAgent
                 using (SolidBrush titleBrush = new SolidBrush(palette.SurfaceInteractive))
                 using (SolidBrush dotBrush = new SolidBrush(palette.AccentStrong))
                 using (Font labelFont = new Font("Segoe UI", 8.5f))
-                using (Font tokenFont = new Font("Segoe UI", 10f, FontStyle.Bold))
+                using (Font titleFont = new Font("Segoe UI", 10f, FontStyle.Bold))
                 using (Font brandFont = new Font("Segoe UI", 7.5f, FontStyle.Bold))
                 {
                     graphics.FillRectangle(titleBrush, host.X, host.Y, host.Width, Dp(30));
@@ -62,7 +62,7 @@ namespace SpareDesktopAgent
                     string title = Localizer.T("等待期间的赞助内容");
                     string note = Localizer.T("不读取你的对话内容");
                     TextFormatFlags flags = TextFormatFlags.WordBreak | TextFormatFlags.NoPadding;
-                    int titleHeight = TextRenderer.MeasureText(graphics, title, tokenFont, new Size(contentWidth, int.MaxValue), flags).Height;
+                    int titleHeight = TextRenderer.MeasureText(graphics, title, titleFont, new Size(contentWidth, int.MaxValue), flags).Height;
                     int noteHeight = TextRenderer.MeasureText(graphics, note, labelFont, new Size(contentWidth, int.MaxValue), flags).Height;
                     // Height is 44 units of padding and gaps plus the three measured text blocks,
                     // capped to the surface height.
@@ -85,7 +85,7 @@ namespace SpareDesktopAgent
                         int y = ad.Y + Dp(10);
                         TextRenderer.DrawText(graphics, "SPARE", brandFont, new Rectangle(adLeft + Dp(12), y, contentWidth, brandFont.Height), palette.AccentStrong, flags);
                         y += brandFont.Height + Dp(6);
-                        TextRenderer.DrawText(graphics, title, tokenFont, new Rectangle(adLeft + Dp(12), y, contentWidth, titleHeight), palette.Text, flags);
+                        TextRenderer.DrawText(graphics, title, titleFont, new Rectangle(adLeft + Dp(12), y, contentWidth, titleHeight), palette.Text, flags);
                         y += titleHeight + Dp(6);
                         TextRenderer.DrawText(graphics, note, labelFont, new Rectangle(adLeft + Dp(12), y, contentWidth, noteHeight), palette.TextSecondary, flags);
                         graphics.Restore(state);
