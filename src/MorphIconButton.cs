@@ -30,10 +30,10 @@ namespace SpareDesktopAgent
         /// <summary>The height that shows the whole text wrapped at this width.</summary>
         internal int PreferredWrappedHeight(int width)
         {
-            int text = TextRenderer.MeasureText(Text, Font, new Size(Math.Max(1, width - Padding.Horizontal), 0),
+            int textHeight = TextRenderer.MeasureText(Text, Font, new Size(Math.Max(1, width - Padding.Horizontal), 0),
                 TextFormatFlags.WordBreak).Height;
             // Half a line of air above and below the text.
-            return text + Padding.Vertical + Font.Height;
+            return textHeight + Padding.Vertical + Font.Height;
         }
 
         /// <summary>
