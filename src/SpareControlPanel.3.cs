@@ -391,7 +391,7 @@ namespace SpareDesktopAgent {
       public string Id;
       public string Name;
       public string Detail;
-      // The store rows of the earlier generation read these; the integration rows test the same ids inline.
+      // The store rows read these; the integration rows test the same ids inline.
       public bool BrowserMode { get { return Id == "chrome" || Id == "edge"; } }
       public bool CodexMode { get { return Id == "codex-desktop"; } }
       public string DetailLine { get { return "待检测 · 请打开 AI 客户端"; } }
