@@ -9,7 +9,7 @@ namespace SpareDesktopAgent
 {
     internal sealed partial class SpareControlPanel : Form
     {
-        private void ExportEarnings()
+        private void ExportEvents()
         {
             using (var dialog = new SaveFileDialog())
             {
@@ -28,7 +28,7 @@ namespace SpareDesktopAgent
             }
         }
 
-        private void ClearEarnings()
+        private void ClearEvents()
         {
             if (MessageBox.Show(this, Localizer.T("这只会清除本机的测试和展示记录，不影响浏览器扩展或服务端结算。"), Localizer.T("清空本地记录"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
             {
@@ -456,7 +456,7 @@ namespace SpareDesktopAgent
             if (heroServiceCopy != null) { bool needsSetup = snapshot.Enabled && new[] { "chrome", "edge" }.Any(id => core.IsSurfaceEnabled(id) && SpareSetupManager.BrowserNeedsSetup(id)); heroServiceCopy.Text = Localizer.T(snapshot.PausedOnBattery ? "接通电源后自动恢复。" : needsSetup ? "浏览器扩展尚未配置。点击“管理 AI”添加。" : snapshot.Enabled ? "AI 生成时自动工作" : "打开开关即可继续。"); heroServiceCopy.ForeColor = needsSetup ? AccentStrong : Muted; }
             if (heroWaiting != null) SetMetric(heroWaiting, snapshot.Active ? "1" : "0", MainText);
             if (heroIntegrations != null) SetMetric(heroIntegrations, CountEnabledSurfaces().ToString(), MainText);
-            if (heroToday != null) SetMetric(heroToday, snapshot.TodayQualifiedViews.ToString(), MainText);
+            if (earningsToday != null) SetMetric(earningsToday, snapshot.TodayQualifiedViews.ToString(), MainText);
             if (statusLabel != null) statusLabel.Text = "● " + Localizer.T(snapshot.Enabled ? "已开启" : "已暂停");
             if (earningsQualified != null) SetMetric(earningsQualified, snapshot.QualifiedViews.ToString(), MainText);
             if (earningsDuration != null) SetMetric(earningsDuration, FormatDuration(snapshot.TotalVisibleMilliseconds), MainText);

@@ -67,15 +67,15 @@ namespace SpareDesktopAgent {
       Panel metrics = new Panel { BackColor = Canvas };
       // The three metric labels are created before the loop below, which reaches into their
       // children.
-      earningsQualified = MakeMetric("0", "有效观看"); earningsDuration = MakeMetric("0 秒", "可见时长"); heroToday = MakeMetric("0", "今日完成");
-      metrics.Controls.Add(earningsQualified); metrics.Controls.Add(earningsDuration); metrics.Controls.Add(heroToday);
+      earningsQualified = MakeMetric("0", "有效观看"); earningsDuration = MakeMetric("0 秒", "可见时长"); earningsToday = MakeMetric("0", "今日完成");
+      metrics.Controls.Add(earningsQualified); metrics.Controls.Add(earningsDuration); metrics.Controls.Add(earningsToday);
       metrics.Resize += delegate {
         int third = metrics.ClientSize.Width / 3;
         LayoutMetric(earningsQualified, 0, third);
         LayoutMetric(earningsDuration, third, third);
-        LayoutMetric(heroToday, third * 2, third);
+        LayoutMetric(earningsToday, third * 2, third);
       };
-      foreach (Label metric in new Label[] { earningsQualified, earningsDuration, heroToday }) {
+      foreach (Label metric in new Label[] { earningsQualified, earningsDuration, earningsToday }) {
         // This assumes the layout MakeMetric builds: one holder control whose first child is the
         // value and whose second child is the caption.
         Control holder = metric.Controls[0];
@@ -91,11 +91,11 @@ namespace SpareDesktopAgent {
       Button accountButton = FlatCommand("账户", SpareMorphIconKind.Connect, PaleBlue, AccentStrong);
       accountButton.Click += delegate { ShowPage("account"); };
       Button export = FlatCommand("导出 CSV", SpareMorphIconKind.Download, Palette.Surface, MainText);
-      export.Click += delegate { ExportEarnings(); };
+      export.Click += delegate { ExportEvents(); };
       Button clear = FlatCommand("清空记录", SpareMorphIconKind.Delete, Palette.Surface, MainText);
       // Resetting the last rendered event id to -1 makes the next history refresh redraw from
       // scratch instead of treating the old list as current.
-      clear.Click += delegate { ClearEarnings(); renderedHistoryEventId = -1; };
+      clear.Click += delegate { ClearEvents(); renderedHistoryEventId = -1; };
       actions.Controls.Add(accountButton); actions.Controls.Add(export); actions.Controls.Add(clear);
       PageLayout activity = NewPage("activity", "本机记录", "本机记录不代表已结算收益。");
       activity.Add(actions, 48, 22);
@@ -338,7 +338,7 @@ namespace SpareDesktopAgent {
       }
       SetMetric(earningsQualified, "5", MainText);
       SetMetric(earningsDuration, Localizer.T("4 分钟"), MainText);
-      SetMetric(heroToday, "0", MainText);
+      SetMetric(earningsToday, "0", MainText);
     }
 
     private void AddWorkspaceAppRow(string product, string surface, string title, string status, bool active, int top, bool fixture) {

@@ -42,7 +42,7 @@ namespace SpareDesktopAgent
         private AdPreviewControl preview;
         private ToggleSwitch serviceToggle, settingsEnabled, settingsNotifications, settingsBattery, settingsStartup;
         private ComboBox frequencyPicker, adSourcePicker, languagePicker, settingsStyle, settingsFrequency, settingsLanguage;
-        private Label statusLabel, heroStatus, heroServiceCopy, heroWaiting, heroIntegrations, heroToday, overviewMarketPrice;
+        private Label statusLabel, heroStatus, heroServiceCopy, heroWaiting, heroIntegrations, earningsToday, overviewMarketPrice;
         private Label earningsQualified, earningsDuration, heroPlatform, earningsAccountName, earningsAccountStatus;
         private Label settledStatus, earningsEligibilityNotice, experienceHint, setupHint;
         private Label diagnosticSurface, diagnosticScore, diagnosticEvents, diagnosticHint, accountStatus;
