@@ -25,7 +25,7 @@ namespace SpareDesktopAgent
             Button activity = PillButton("活动", delegate { ShowPage("activity"); });
             for (int i = 0; i < 4; i++)
             {
-                headings[i] = MakeLabel(Localizer.T(names[i]), 9.5f, FontStyle.Bold, Teal, Color.Transparent,
+                headings[i] = MakeLabel(Localizer.T(names[i]), 9.5f, FontStyle.Bold, AccentStrong, Color.Transparent,
                     new Point(Dp(20), Dp(18)), new Size(Dp(190), Dp(24)));
                 values[i] = MakeLabel("等待快照", 9.25f, FontStyle.Regular, Muted, Color.Transparent, new Point(Dp(20), Dp(48)), new Size(Dp(210), Dp(24)));
                 signals.Controls.Add(headings[i]);
@@ -75,7 +75,7 @@ namespace SpareDesktopAgent
             signals.Layout += delegate { arrangeSignals(); };
 
             RoundedPanel actions = new RoundedPanel { Radius = Dp(9), BorderColor = Border, BorderWidth = 1, BackColor = Surface };
-            Label actionTitle = MakeLabel("诊断操作", 9.5f, FontStyle.Bold, Teal, Color.Transparent,
+            Label actionTitle = MakeLabel("诊断操作", 9.5f, FontStyle.Bold, AccentStrong, Color.Transparent,
                 new Point(Dp(20), Dp(18)), new Size(Dp(180), Dp(24)));
             FlowLayoutPanel commands = new FlowLayoutPanel
             {
@@ -136,7 +136,7 @@ namespace SpareDesktopAgent
             diagnosticHint.TextChanged += delegate { arrangeActions(); };
 
             RoundedPanel accountPanel = new RoundedPanel { Radius = Dp(9), BorderColor = Border, BorderWidth = 1, BackColor = Surface };
-            Label accountTitle = MakeLabel("账户状态", 9.5f, FontStyle.Bold, Teal, Color.Transparent,
+            Label accountTitle = MakeLabel("账户状态", 9.5f, FontStyle.Bold, AccentStrong, Color.Transparent,
                 new Point(Dp(20), Dp(18)), new Size(Dp(180), Dp(24)));
             Label accountCopy = MakeLabel("用户账户只读取官方 Account API，其余能力保持离线可用。", 9, FontStyle.Regular, Muted,
                 Color.Transparent, new Point(Dp(20), Dp(50)), new Size(Dp(720), Dp(24)));
@@ -703,7 +703,7 @@ namespace SpareDesktopAgent
             toggles = new Dictionary<string, ToggleSwitch>();
 
             RoundedPanel guide = new RoundedPanel { Radius = Dp(9), BorderColor = Border, BorderWidth = 1, BackColor = Surface };
-            Label guideTitle = MakeLabel("支持范围", 9.5f, FontStyle.Bold, Teal);
+            Label guideTitle = MakeLabel("支持范围", 9.5f, FontStyle.Bold, AccentStrong);
             Label guideDetail = MakeLabel("开启拥有窗口 / 页面，或安装已知容器中的窗口 / 页面。", 9f, FontStyle.Regular, Muted);
             ContextMenuStrip browserMenu = new ContextMenuStrip();
             foreach (SurfaceDefinition definition in SurfaceDefinitions)
@@ -789,7 +789,7 @@ namespace SpareDesktopAgent
         private Panel InstallRow(string name, string detail, string action, bool webOnly, bool installed)
         {
             Panel row = new Panel { BackColor = Color.Transparent };
-            RoundedPanel mark = new RoundedPanel { Radius = Dp(12), BackColor = Teal };
+            RoundedPanel mark = new RoundedPanel { Radius = Dp(12), BackColor = AccentStrong };
             Label title = MakeLabel(name, 10f, FontStyle.Bold, MainText);
             Label description = MakeLabel(detail, 8.75f, FontStyle.Regular, Muted);
             Button button = null;

@@ -66,7 +66,6 @@ namespace SpareDesktopAgent
         private static Color AccentText => Color.White;
         private static Color PaleBlue => Palette.AccentSoft;
         private static Color Mint => Palette.Success;
-        private static Color Teal => Palette.AccentStrong;
         private static Color Danger => Palette.Danger;
         private static Color NavigationSurface => Palette.CanvasStrong;
         private static Color NavigationHover => Blend(Palette.CanvasStrong, Palette.Accent, 0.1f);
