@@ -108,8 +108,8 @@ namespace SpareDesktopAgent {
     private void BuildMacEarningsSummary(PageLayout page) {
       Button account = FlatCommand("查看账户", SpareMorphIconKind.Person, Palette.SurfaceInteractive, MainText);
       account.Click += delegate { ShowPage("account"); };
-      Panel accountGroup = SettingsRow("游客账户", "正在同步收益…", account);
-      // These two lookups depend on the order in which SettingsRow adds its labels. The first
+      Panel accountGroup = SettingRow("游客账户", "正在同步收益…", account);
+      // These two lookups depend on the order in which SettingRow adds its labels. The first
       // label is the name and the second is the status.
       earningsAccountName = accountGroup.Controls.OfType<Label>().First();
       earningsAccountStatus = accountGroup.Controls.OfType<Label>().Skip(1).First();

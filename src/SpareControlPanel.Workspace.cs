@@ -566,8 +566,6 @@ namespace SpareDesktopAgent
             arrangingIntegrationRows = false;
         }
 
-        private Panel SettingsRow(string title, string detail, Control action) { return SettingRow(title, detail, action); }
-
         private void AddSettingsGroup(PageLayout page, Panel row)
         {
             RoundedPanel group = SettingGroup(row);
