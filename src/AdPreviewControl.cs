@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace SpareDesktopAgent
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Runtime.Versioning;
 using System.Web.Script.Serialization;
 
 namespace SpareDesktopAgent

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.Win32;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace SpareDesktopAgent {

@@ -1,12 +1,9 @@
 using System;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Linq;
-using System.Net.Http;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Windows.Automation;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 

@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
