@@ -398,6 +398,7 @@ namespace SpareDesktopAgent
                 // Localizer.Apply does not cover picker items, so their text is rebuilt
                 // separately.
                 RefreshLocalizedPickerItems();
+                renderedHistoryEventId = -1;
             };
 
             FlowLayoutPanel appearance = new FlowLayoutPanel

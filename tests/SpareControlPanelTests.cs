@@ -158,11 +158,15 @@ namespace SpareDesktopAgent.Tests
                 Directory.CreateDirectory(Path.Combine(home.Folder, "Programs", "Doubao"));
                 File.WriteAllText(Path.Combine(home.Folder, "Programs", "Doubao", "Doubao.exe"), "");
                 new AgentSettings { Language = "zh-Hans" }.Save();
+                // A local record drawn in Chinese on the activity page is drawn again after the switch.
+                new EventStore().Append("idle", "kimi", "kimi-desktop", "Kimi", 5, null, 60000, 60000, 0);
                 using (AgentCore core = new AgentCore())
                 using (NativeAccountService account = new NativeAccountService())
                 using (SpareControlPanel panel = new SpareControlPanel(core, account, true))
                 {
                     panel.Show();
+                    typeof(SpareControlPanel).GetMethod("ShowPage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(panel, new object[] { "activity" });
+                    RefreshTick(panel);
                     ((ComboBox)panel.Controls.Find("settingsLanguage", true).Single()).SelectedIndex = 2;
                     PumpUntilSaved(panel);
                     RefreshTick(panel);
